@@ -557,7 +557,7 @@ namespace BelriFen.ApplicationMonitoring
 		/// <param name="context">The context of the current request.</param>
 		/// <param name="statusCode">An valide HTTP Server Status, has to be between 1 and 999.</param>
 		/// <param name="subStatusCode">An optional HTTP Server Substatus, has to be between 0 and 999.</param>
-		public static void SetResponseStatusCode(this HttpContextBase context, int statusCode, int? subStatusCode)
+		public static void SetResponseStatusCode(this HttpContextBase context, int statusCode, int? subStatusCode = null)
 		{
 			if (statusCode <= 0 || statusCode > 999)
 			{

@@ -176,7 +176,7 @@ namespace BelriFen.ApplicationMonitoring.Tracing
                 {
                 }
 
-                _tracker = new Tracker(HttpWebRequestTraceListener.TrackerOperationType, url, Tracker.DefaultDetail, new TrackingSettings() { StackTraceIgnoreFramePrefixes = new string[] { "System.Diagnostics", "System.Net" } });
+                _tracker = new Tracker(HttpWebRequestTraceListener.TrackerOperationType, url, Tracker.DefaultDetail, new TrackingSettings() { StackTraceIgnoreFramePrefixes = new string[] { "System.Diagnostics", "System.Net" } }, null);
                 _tracker["url"] = Url;
             }
 

@@ -152,7 +152,7 @@ namespace BelriFen.ApplicationMonitoring.Automatic
 
                             if (s_enableIssueMonitoring)
                             {
-                                BelriFen.ApplicationMonitoring.Automatic.IssueMonitor.Start();
+                                IssueMonitor.Start();
                             }
                             // Set only after every step succeeds, so after a failure a later Start
                             // call runs all steps again.

@@ -7,6 +7,7 @@ namespace BelriFen.ApplicationMonitoring.Automatic.Mvc {
     using System.Web;
     using System.Web.Mvc;
     using BelriFen.ApplicationMonitoring.Web;
+    using PreApplicationStartCode = BelriFen.ApplicationMonitoring.Automatic.PreApplicationStartCode;
 
     /// <summary>
     /// Reports unhandled MVC action errors, keyed by "controller/action" instead of by URL. The
@@ -82,7 +83,7 @@ namespace BelriFen.ApplicationMonitoring.Automatic.Mvc {
                 {
                     try
                     {
-                        ErrorHandlingModule.TryFlushIfNeeded(context.HttpContext, alwaysSync: false);
+                        ErrorHandlingModule.TryFlushIfNeeded(context.HttpContext, finalFlush: false);
                     }
                     catch (Exception ex)
                     {

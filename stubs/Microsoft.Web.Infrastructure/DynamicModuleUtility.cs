@@ -1,5 +1,5 @@
 // Stand-in for Microsoft.Web.Infrastructure, which no registry serves: only the member that
-// PreApplicationStartCode calls. It hands the module type on to System.Web, which does the work.
+// PreApplicationStartCode calls, for the build. It hands the module type on to System.Web, which does the work.
 using System;
 using System.Web;
 

@@ -167,7 +167,7 @@ namespace BelriFen.ApplicationMonitoring
 			}
 			catch(Exception err)
 			{
-				Monitoring.OnError("ErrorHandlingModule.OnPreSendRequestHeaders", err);
+				Monitoring.OnError("ErrorHandlingModule.OnPostResolveRequestCache", err);
 			}
 		}
 
@@ -196,7 +196,7 @@ namespace BelriFen.ApplicationMonitoring
 			}
 			catch(Exception err)
 			{
-				Monitoring.OnError("ErrorHandlingModule.OnPreSendRequestHeaders", err);
+				Monitoring.OnError("ErrorHandlingModule.OnPostAcquireRequestState", err);
 			}
 		}
 

@@ -1,0 +1,1 @@
+<%@ Application Inherits="ExampleSite.MvcApplication" Language="C#" %>

@@ -47,7 +47,7 @@ namespace MonitoringTests
             ErrorDebugger.Configure(new List<ErrorDebugger.ErrorFilterSet> { new ErrorDebugger.ErrorFilterSet(typeof(ProbeException), filters) });
         }
 
-        private static void Throw(Exception e)
+        internal static void Throw(Exception e)
         {
             try
             {

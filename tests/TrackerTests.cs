@@ -22,6 +22,8 @@ namespace MonitoringTests
             Tracker.Enable = true;
             Tracker.Started += onStarted;
             Tracker.Stopped += onStopped;
+            // A tracker that another thread stopped stays current on this one.
+            var current = Tracker.Current;
             try
             {
                 using (var outer = new Tracker("Job", "outer"))
@@ -37,7 +39,7 @@ namespace MonitoringTests
                     Assert.Same(outer, Tracker.Current);
                     Assert.True(outer.Duration >= 20);
                 }
-                Assert.Null(Tracker.Current);
+                Assert.Same(current, Tracker.Current);
                 Assert.Equal(new[] { "outer", "inner" }, started);
                 Assert.Equal(new[] { "inner", "outer" }, stopped);
             }

@@ -15,7 +15,7 @@ namespace ExampleHost
 {
     public class Host : MarshalByRefObject
     {
-        public static int Main(string[] paths)
+        public static void Main(string[] paths)
         {
             var site = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
             if (Environment.GetEnvironmentVariable("SYSTEMDRIVE") == null)
@@ -33,7 +33,6 @@ namespace ExampleHost
             }
             // Ends the worker process as IIS does; the monitoring threads would keep it alive.
             Environment.Exit(0);
-            return 0;
         }
 
         public Host()
@@ -78,6 +77,7 @@ namespace ExampleHost
                 {
                     var context = application.Context;
                     var variables = context.Request.ServerVariables;
+                    // Mono fills the collection on its first read and makes it read-only then.
                     var loaded = variables.Count;
                     s_readOnly.SetValue(variables, false, null);
                     ((WorkerRequest)((IServiceProvider)context).GetService(typeof(HttpWorkerRequest))).Context = context;

@@ -63,8 +63,8 @@ namespace BelriFen.ApplicationMonitoring
 				//Get some HttpContext and worker request accessors
 				_httpContextType = typeof(HttpContext);
 				// Internal HttpContext.WorkerRequest and HttpWorkerRequest.GetStartTime supply the
-				// time the request arrived. GetRequestStartTime calls both handles without a null
-				// check.
+				// time the request arrived. GetRequestStartTime returns DateTime.MinValue when either
+				// is missing.
 				_httpContext_WorkerRequestProperty = _httpContextType.GetProperty("WorkerRequest", BindingFlags.Instance | BindingFlags.NonPublic);
 
 				_workerRequestType = typeof(HttpWorkerRequest);
@@ -490,8 +490,8 @@ namespace BelriFen.ApplicationMonitoring
 
 		private DateTime GetRequestStartTime(HttpContext context)
 		{
-			var wr = _httpContext_WorkerRequestProperty.GetValue(context, null) as HttpWorkerRequest;
-			if (wr != null)
+			var wr = _httpContext_WorkerRequestProperty?.GetValue(context, null) as HttpWorkerRequest;
+			if (wr != null && _workerRequest_GetStartTimeMethod != null)
 			{
 				// The worker start time is converted to local time so it matches the DateTime.Now
 				// arithmetic used elsewhere.

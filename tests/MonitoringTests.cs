@@ -16,7 +16,7 @@ namespace MonitoringTests
     public class MonitoringTests
     {
         [Fact]
-        public void StartConfiguresTracingAndRemembersTheLongestTrackerOfTheRequest()
+        public void StartConfiguresTracingAndRemembersTheLongestAndHighestCpuTrackersOfTheRequest()
         {
             Agent.EnsureCounterCategory();
             // Mono's System.Net lacks the internals that request tracking hooks.
@@ -46,6 +46,13 @@ namespace MonitoringTests
                     Thread.Sleep(15);
                 }
                 Assert.Same(longest, context.Items["_LS_LongestTracker"]);
+                // The trackers above have no CPU time and must leave the highest-CPU slot to one that has.
+                Tracker busy;
+                using (busy = new Tracker("busy", "loop", TrackingDetail.Method | TrackingDetail.CpuTime))
+                {
+                    Thread.Sleep(15);
+                }
+                Assert.Same(busy, context.Items["_LS_HighestCpuTracker"]);
             }
             finally
             {

@@ -448,7 +448,7 @@ namespace BelriFen.ApplicationMonitoring
 							}
 						}
 					}
-					else
+					else if (tracker.CpuDuration != null)
 					{
 						context.Items[HighestCpuTrackerItemName] = tracker;
 					}

@@ -38,6 +38,8 @@ namespace MonitoringTests
             Assert.Contains("System.Web: (LS:_sid=", output);
             Assert.Contains("_ecn=InvalidOperationException&#32;thrown&#32;by&#32;ExampleSite.Controllers.HomeController.Fail", output);
             Assert.Contains("LS_UID=user-42", output);
+            Assert.Contains("LS_HIGHCPU_OP=ExampleSite.Controllers.HomeController.Api->Api section", output);
+            Assert.DoesNotContain("Monitoring.Error", output);
             Assert.NotEmpty(Directory.GetFiles(errors, "WebsiteSettings.*.status"));
         }
     }

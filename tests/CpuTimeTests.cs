@@ -46,6 +46,10 @@ namespace MonitoringTests
             Assert.True(stopped > running);
             Assert.Equal(stopped, stopwatch.ElapsedCpuCycles);
 
+            // Started again without Reset, it runs from the new start.
+            stopwatch.Start();
+            Assert.InRange(stopwatch.ElapsedCpuCycles, 0UL, stopped);
+
             stopwatch.Reset();
             Assert.Throws<InvalidOperationException>(() => stopwatch.ElapsedCpuCycles);
         }

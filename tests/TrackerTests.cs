@@ -74,6 +74,17 @@ namespace MonitoringTests
         }
 
         [Fact]
+        public void MessageIsFormattedOnceAndOnlyWithArguments()
+        {
+            using (var plain = new Tracker("t", "plain", "{not a format}"))
+            using (var formatted = new Tracker("t", "formatted", "id {0}", "{x}"))
+            {
+                Assert.Equal("{not a format}", plain.Message);
+                Assert.Equal("id {x}", formatted.Message);
+            }
+        }
+
+        [Fact]
         public void TrackRecordsTheErrorAndRethrowsAndFailedKeepsTheFirst()
         {
             using (var t = new Tracker("failing"))
@@ -125,6 +136,7 @@ namespace MonitoringTests
         public void DifferentialStackLeavesOutTheParentFramesAndFullStackKeepsThem()
         {
             string[] parent = null, differential = null, full = null;
+            string global = null;
             // A thread of its own keeps the stack short, so that every frame stays within the limit.
             var thread = new Thread(() =>
             {
@@ -134,6 +146,7 @@ namespace MonitoringTests
                     differential = Lines(CallerOf(() => new Tracker("t", "child", TrackingDetail.DifferentialStack)));
                     full = Lines(CallerOf(() => new Tracker("t", "child", TrackingDetail.FullStack)));
                 }
+                global = CallerOf(GlobalNamespaceCaller.Create).StackTrace;
             });
             thread.Start();
             thread.Join();
@@ -141,6 +154,8 @@ namespace MonitoringTests
             Assert.Equal(parent.First(), full.First());
             Assert.Contains(differential, l => l.Contains("CallerOf"));
             Assert.True(full.Length > differential.Length);
+            // A type in the global namespace has no namespace to compare.
+            Assert.Contains("GlobalNamespaceCaller.Create()", global);
         }
 
         private static Tracker CallerOf(Func<Tracker> create)
@@ -155,5 +170,14 @@ namespace MonitoringTests
         {
             return t.StackTrace.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Where(l => !l.StartsWith("(")).ToArray();
         }
+    }
+}
+
+internal static class GlobalNamespaceCaller
+{
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static Tracker Create()
+    {
+        return new Tracker("t", "global", TrackingDetail.DifferentialStack);
     }
 }

@@ -47,6 +47,8 @@ namespace MonitoringTests
             Assert.True(Stack.IsSystemFrameDefault(stack.Frames.ElementAt(1)));
             // An anonymous method (no type) is never an application frame.
             Assert.Null(Stack.Parse(new[] { "Run()" }, true).LowestApplicationFrame);
+            // The outermost frame is an application frame, so nothing lies beyond the highest one.
+            Assert.Null(Stack.Parse(new[] { "App!App.Inner()", "System.Web!System.Web.X.Y()", "App!App.Outer()" }, true).FrameBeforeHighestApplicationFrame);
             // A custom rule replaces the default one.
             stack.IsSystemFrame = f => f.Module == "App";
             Assert.Equal("System.Web.X.Y", stack.LowestApplicationFrame.Method);

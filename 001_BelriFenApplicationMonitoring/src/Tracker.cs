@@ -84,7 +84,7 @@ namespace BelriFen.ApplicationMonitoring
         /// <param name="operationType">The user-defined type of the operation</param>
         /// <param name="operationName">Name of operation being tracked. This becomes the operationId.</param>
         /// <param name="message">Message associated with the operation.</param>
-        public Tracker(string operationType, string operationName, string message) : this(operationType, operationName, DefaultDetail, message)
+        public Tracker(string operationType, string operationName, string message) : this(operationType, operationName, DefaultDetail, (TrackingSettings)null, message)
         {
             // This constructor is intentionally left blank.
         }
@@ -96,7 +96,7 @@ namespace BelriFen.ApplicationMonitoring
         /// <param name="operationName">Name of operation being tracked. This becomes the operationId.</param>
         /// <param name="message">Message associated with the operation.</param>
         /// <param name="args">Args to message</param>
-        public Tracker(string operationType, string operationName, string message, params object[] args) : this(operationType, operationName, DefaultDetail, message == null ? null : string.Format(message, args), new object[0])
+        public Tracker(string operationType, string operationName, string message, params object[] args) : this(operationType, operationName, DefaultDetail, message, args)
         {
             // This constructor is intentionally left blank.
         }
@@ -550,7 +550,7 @@ namespace BelriFen.ApplicationMonitoring
                         System.Diagnostics.StackFrame captureFrame = sf;
 
                         Type declaringType = sf.GetMethod().DeclaringType;
-                        string declaringTypeName = declaringType != null ? declaringType.Namespace : string.Empty;
+                        string declaringTypeName = declaringType != null ? declaringType.Namespace ?? string.Empty : string.Empty;
 
                         if (captureAllFrames)
                         {

@@ -60,10 +60,11 @@ namespace BelriFen.ApplicationMonitoring.Util
         }
 
         /// <summary>
-        /// Records a starting timestamp.
+        /// Records a starting timestamp. A stopwatch started again runs from this point until the next Stop.
         /// </summary>
         public void Start()
         {
+            _endingTheadProcCycles = null;
             _startingTheadProcCycles = GetCurrentThreadCpuCycles();
         }
 

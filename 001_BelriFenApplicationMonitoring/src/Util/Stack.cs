@@ -290,6 +290,8 @@ namespace BelriFen.ApplicationMonitoring.Util
                     if (!isSystem && !f.IsAnonymous)
                     {
                         highestApplication = f;
+                        // A higher application frame has no outer neighbour until the next frame.
+                        _frameBeforeHighestApplicationFrame = null;
                     }
 
                     if (!isThreadStart)

@@ -46,6 +46,16 @@ namespace MonitoringTests
                     Thread.Sleep(15);
                 }
                 Assert.Same(longest, context.Items["_LS_LongestTracker"]);
+                // A child that takes at least half of its parent's time stays the longest one.
+                Tracker child;
+                using (new Tracker("parent"))
+                {
+                    using (child = new Tracker("child"))
+                    {
+                        Thread.Sleep(60);
+                    }
+                }
+                Assert.Same(child, context.Items["_LS_LongestTracker"]);
                 // The trackers above have no CPU time and must leave the highest-CPU slot to one that has.
                 Tracker busy;
                 using (busy = new Tracker("busy", "loop", TrackingDetail.Method | TrackingDetail.CpuTime))

@@ -406,11 +406,11 @@ namespace BelriFen.ApplicationMonitoring
 					Tracker existing = context.Items[LongestTrackerItemName] as Tracker;
 					if (existing != null)
 					{
-						// If the existing tracker is the parent of this one, use this one if it takes at least half of the time of the immediate parent.
+						// If this tracker is the parent of the existing one, keep the existing one if it takes at least half of the time of its immediate parent.
 						// Technically not the longest one, but often a more interesting one.
 						if (existing.Parent != null && (object) existing.Parent == (object) tracker)
 						{
-							if (tracker.Duration >= 0.5 * existing.Duration)
+							if (existing.Duration < 0.5 * tracker.Duration)
 							{
 								context.Items[LongestTrackerItemName] = tracker;
 							}
@@ -433,9 +433,10 @@ namespace BelriFen.ApplicationMonitoring
 						{
 							// Not very likely to happen. Highest Cpu consuming tracker usually doesn't spawn trackers (child trackers), kind of the point and if it does
 							// more than one thread of execution will consume CPU and probably have trackers so the parent one will most likely not be the highest one anymore.
-							double? duration = tracker.CpuDuration;
-							double? halfHighestCpu = highestCpu.CpuDuration * 0.5;
-							if (duration >= halfHighestCpu)
+							// As above, the child is kept if it takes at least half of the CPU time of this parent.
+							double? childCpu = highestCpu.CpuDuration;
+							double? halfParentCpu = tracker.CpuDuration * 0.5;
+							if (childCpu < halfParentCpu)
 							{
 								context.Items[HighestCpuTrackerItemName] = tracker;
 							}
@@ -810,7 +811,8 @@ namespace BelriFen.ApplicationMonitoring
 					var errorBucket = s_errorBuckets[stampBucket];
 					if (errorBucket == null || errorBucket.Timestamp != currentSeconds)
 					{
-						s_errorBuckets[stampBucket] = new ErrorBucket(currentSeconds);
+						// Only the first thread replaces the stale bucket; the others use the bucket it stored.
+						Interlocked.CompareExchange(ref s_errorBuckets[stampBucket], new ErrorBucket(currentSeconds), errorBucket);
 						Thread.MemoryBarrier();
 						errorBucket = s_errorBuckets[stampBucket];
 					}
@@ -1079,6 +1081,12 @@ namespace BelriFen.ApplicationMonitoring
 			var extensionsValue = sb.ToString();
 			context.Request.ServerVariables.Set(ExtensionsServerVariableName, extensionsValue);
 
+			// Lock it if flush is attempted after the final flush.
+			if (finalFlush)
+			{
+				context.Request.ServerVariables.Set(LockExtensionsServerVariableName, "true");
+			}
+
 			// With enhanced logging the server variable is all that is needed.
 			if (UseEnhancedLogging)
 			{
@@ -1090,12 +1098,6 @@ namespace BelriFen.ApplicationMonitoring
 
 			// Mark the extensions as flushed to the log
 			context.Items[ExtensionVariablesSetItemName] = true;
-
-			// Lock it if flush is attempted after the final flush.
-			if (finalFlush)
-			{
-				context.Request.ServerVariables.Set(LockExtensionsServerVariableName, "true");
-			}
 		}
 
 		private static string EncodeExtensionValue(string value)
@@ -1313,7 +1315,7 @@ namespace BelriFen.ApplicationMonitoring
             var str = String.Join("|", strings);
 
             // Canonicalize the string if requested.
-            return canonicalize ? GetHashedGuidInternal(str.ToLowerInvariant(), false) : GetHashedGuidInternal(str, false);
+            return canonicalize ? GetHashedGuidInternal(str.ToLowerInvariant(), true) : GetHashedGuidInternal(str, true);
         }
 
         private static Guid GetHashedGuidInternal(string str, bool dispose)

@@ -111,6 +111,12 @@ namespace MonitoringTests
                 Request(listener, 6, "http://b.test/x");
                 Net(listener, TraceEventType.Error, "Exception in the HttpWebRequest#6::GetResponse - The remote name could not be resolved");
                 Assert.Equal("http://b.test/x", Assert.Single(_stopped).Name);
+
+                // A format without arguments is the message itself, braces and all.
+                listener.TraceEvent(null, "System.Net", TraceEventType.Verbose, 0, "[1] HttpWebRequest#7::HttpWebRequest(http://b.test/{x}#7)", null);
+                Net(listener, TraceEventType.Verbose, "HttpWebRequest#7::GetResponse()");
+                Net(listener, TraceEventType.Error, "Exception in the HttpWebRequest#7::GetResponse - failed");
+                Assert.Equal(2, _stopped.Count);
             }
         }
 
@@ -119,8 +125,6 @@ namespace MonitoringTests
         {
             using (var listener = new HttpWebRequestTraceListener())
             {
-                // Lets the pruning pass that runs at construction go by: it would end requests not yet started.
-                System.Threading.Thread.Sleep(200);
                 listener.Attributes["maxrequeststotrack"] = "1";
                 for (int id = 1; id <= 3; id++)
                 {

@@ -80,9 +80,8 @@ namespace BelriFen.ApplicationMonitoring.Tracing
     #region Tracing
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string format, params object[] args)
         {
-            // A null or empty args array still goes through string.Format, so a format string that
-            // happens to contain braces throws here rather than in ProcessTraceEvent's catch.
-            TraceEvent(eventCache, source, eventType, id, string.Format(format, args));
+            // Without arguments the format is the message itself, so braces in it are kept as they are.
+            TraceEvent(eventCache, source, eventType, id, args == null || args.Length == 0 ? format : string.Format(format, args));
         }
 
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id)
@@ -156,6 +155,8 @@ namespace BelriFen.ApplicationMonitoring.Tracing
                 State = RequestState.None;
                 Id = id;
                 Url = url;
+                // Until GetResponse starts it, a request's age counts from its creation.
+                StartTime = DateTime.Now;
             }
 
             internal void OnStarted()

@@ -49,9 +49,7 @@ namespace BelriFen.ApplicationMonitoring.Util
 
         public override void TraceData(TraceEventCache eventCache, string source, TraceEventType eventType, int id, params object[] data)
         {
-            // This overload uses the base TraceListener code, which goes through this wrapper's
-            // Write methods and so still reaches the inner listener.
-            base.TraceData(eventCache, source, eventType, id, data);
+            _inner.TraceData(eventCache, source, eventType, id, data);
         }
 
         public override string Name

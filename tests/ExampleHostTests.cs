@@ -28,8 +28,15 @@ namespace MonitoringTests
             string output;
             using (var host = Process.Start(start))
             {
-                output = host.StandardOutput.ReadToEnd();
-                Assert.True(host.WaitForExit(60000));
+                var reading = host.StandardOutput.ReadToEndAsync();
+                // The host returns from Main: no thread of the library keeps its process alive.
+                var exited = host.WaitForExit(60000);
+                if (!exited)
+                {
+                    host.Kill();
+                }
+                Assert.True(exited);
+                output = reading.Result;
             }
 
             Assert.Contains("<h1>Hello from the example site</h1>", output);

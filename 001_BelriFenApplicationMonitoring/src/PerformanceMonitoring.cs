@@ -55,6 +55,7 @@ namespace BelriFen.ApplicationMonitoring
 				{
 					stoppingEvent.Set();
 				}
+				HostingEnvironment.UnregisterObject(this);
 			}
 		}
 
@@ -141,6 +142,7 @@ namespace BelriFen.ApplicationMonitoring
 									{
 										break;
 									}
+									PerformanceMonitoring.s_mutex.Close();
 									Thread.Sleep(100);
 								}
 								if (ownsMutex)
@@ -173,6 +175,8 @@ namespace BelriFen.ApplicationMonitoring
 								}
 							}
 						}, 1048576);
+						// A background thread, so that the sampler never keeps the process alive.
+						thread.IsBackground = true;
 						thread.Start();
 						ok = true;
 					}
@@ -316,6 +320,13 @@ namespace BelriFen.ApplicationMonitoring
 
 		private static void InitializePerformanceCounters()
 		{
+			if (PerformanceMonitoring.s_counters != null)
+			{
+				foreach (PerformanceCounter counter in PerformanceMonitoring.s_counters.Values)
+				{
+					counter.Dispose();
+				}
+			}
 			PerformanceMonitoring.s_counters = new Dictionary<string, PerformanceCounter>();
 			string[] array = PerformanceMonitoring.s_counterNames;
 			for (int i = 0; i < array.Length; i++)

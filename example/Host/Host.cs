@@ -31,8 +31,6 @@ namespace ExampleHost
             {
                 Console.WriteLine(host.Process(path));
             }
-            // Ends the worker process as IIS does; the monitoring threads would keep it alive.
-            Environment.Exit(0);
         }
 
         public Host()

@@ -123,6 +123,8 @@ namespace BelriFen.ApplicationMonitoring
                      },
                         /* 1Mb stack to allow for deep method calling */ 1024 * 1024);
 
+                     // A background thread, so that polling never keeps the process alive.
+                     th.IsBackground = true;
                      th.Start();
                      loopStarted = true;
                   }

@@ -109,6 +109,8 @@ namespace BelriFen.ApplicationMonitoring
                                 }
                             }, 1048576);
 
+                            // A background thread, so that polling never keeps the process alive.
+                            th.IsBackground = true;
                             th.Start();
                             leak = true;
                         }

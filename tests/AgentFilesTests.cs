@@ -34,6 +34,8 @@ namespace MonitoringTests
             site.Errors.Add(new ErrorSettings(Guid.NewGuid(), typeof(AgentProbeException).AssemblyQualifiedName, "boom", null));
             site.Errors.Add(new ErrorSettings(Guid.NewGuid(), typeof(AgentProbeException).AssemblyQualifiedName, "other", null));
             site.Errors.Add(new ErrorSettings(Guid.NewGuid(), "NoSuchException", null, null));
+            // A short name, found although some loaded assemblies have types that cannot be loaded here.
+            site.Errors.Add(new ErrorSettings(Guid.NewGuid(), "HttpException", null, null));
             var settingsFile = Path.Combine(errors, BelriFenErrorDebuggerMonitor.GetSafeFileName("WebsiteSettings." + site.Name + ".bin"));
             Write(settingsFile, site);
             var statusFile = Path.Combine(errors, BelriFenErrorDebuggerMonitor.GetSafeFileName("WebsiteSettings." + site.Name + "./ROOT.status"));
@@ -46,7 +48,7 @@ namespace MonitoringTests
             {
                 monitor.Start();
                 Assert.True(Agent.WaitFor(() => File.Exists(statusFile) && File.ReadAllText(statusFile).Contains("ExceptionsSeen")));
-                Assert.Contains("Filter sets: 3.", File.ReadAllText(statusFile));
+                Assert.Contains("Filter sets: 4.", File.ReadAllText(statusFile));
                 Assert.True(ErrorDebugger.GetStatus().Enabled);
 
                 ErrorDebuggerTests.Throw(new AgentProbeException("boom"));
@@ -55,16 +57,19 @@ namespace MonitoringTests
                 Assert.Contains("Last attempted on", attempt);
                 Assert.Contains("Last failed to diagnose", attempt);
 
-                // The attempt file holds the next attempt back for the filter's period.
+                // The filter's period holds the next attempt back.
                 var skipped = ErrorDebugger.GetStatus().ExceptionsSkippedDueToMinPeriod;
                 ErrorDebuggerTests.Throw(new AgentProbeException("boom"));
                 Assert.Equal(attempt, File.ReadAllText(attemptFile));
                 Assert.Equal(skipped + 1, ErrorDebugger.GetStatus().ExceptionsSkippedDueToMinPeriod);
 
+                ErrorDebuggerTests.Throw(new System.Web.HttpException("short name"));
+                Assert.Single(Directory.GetFiles(errors, "*.Error.HttpException.*.attempt"));
+
                 // Without the settings file no attempt is made.
                 File.Delete(settingsFile);
                 ErrorDebuggerTests.Throw(new AgentProbeException("other"));
-                Assert.Single(Directory.GetFiles(errors, "*.attempt"));
+                Assert.Equal(2, Directory.GetFiles(errors, "*.attempt").Length);
             }
             finally
             {

@@ -100,6 +100,8 @@ namespace MonitoringTests
             Assert.Equal(skipped + 1, ErrorDebugger.GetStatus().ExceptionsSkippedByFilter);
 
             Assert.Throws<Exception>(() => new ErrorDebugger.ErrorFilterSet(typeof(string)));
+            // A filter made without arguments matches every exception of the set.
+            Assert.NotNull(new ErrorDebugger.ErrorFilterSet(typeof(ProbeException), new[] { new ErrorDebugger.ErrorFilter() }).MatchesFilter(new ProbeException("any"), DateTime.UtcNow));
         }
 
         [Fact]
@@ -115,8 +117,17 @@ namespace MonitoringTests
             Assert.Empty(_calls);
             Assert.Equal(skipped + 1, ErrorDebugger.GetStatus().ExceptionsSkippedDueToMinPeriod);
 
-            // After an attempt, every exception is ignored for MinAttemptPeriod.
+            // A filter's own period replaces the per-error one.
+            var own = Filter("boom", null, DateTime.UtcNow.AddHours(-2));
+            own.MinAttemptPeriod = TimeSpan.FromHours(1);
+            Configure(own);
+            Throw(new ProbeException("boom"));
+            Assert.Equal(new[] { "before:boom", "failed:boom" }, _calls);
+            _calls.Clear();
+
+            // After an attempt, the filter waits out its own period and every exception is ignored for MinAttemptPeriod.
             Configure(Filter("first", null, DateTime.MinValue), Filter("second", null, DateTime.MinValue));
+            Throw(new ProbeException("first"));
             Throw(new ProbeException("first"));
             ErrorDebugger.MinAttemptPeriod = TimeSpan.FromHours(1);
             var ignored = ErrorDebugger.GetStatus().ExceptionsIgnoredMinPeriod;

@@ -36,8 +36,8 @@ namespace BelriFen.ApplicationMonitoring
         private static DateTime s_lastDiagnoseFailed = DateTime.MinValue;
 
         /// <summary>
-        /// Each filter may fire at most once in this period, 20 hours by default; a filter
-        /// attempted at 09:00 is eligible again from 05:00 the next day.
+        /// A filter without a period of its own may fire at most once in this period, 20 hours by
+        /// default; a filter attempted at 09:00 is eligible again from 05:00 the next day.
         /// </summary>
         public static TimeSpan MinAttemptPeriodPerError { get; set; }
         /// <summary>
@@ -230,11 +230,11 @@ namespace BelriFen.ApplicationMonitoring
             }
 
             /// <summary>
-            /// Returns the first matching filter not attempted since maxAttemptedTime. A filter
-            /// that matches but is still within its period is counted and skipped, and later
-            /// filters can still win.
+            /// Returns the first matching filter not attempted within its MinAttemptPeriod before
+            /// now. A filter that matches but is still within its period is counted and skipped,
+            /// and later filters can still win.
             /// </summary>
-            internal ErrorFilter MatchesFilter(Exception error, DateTime maxAttemptedTime)
+            internal ErrorFilter MatchesFilter(Exception error, DateTime now)
             {
                 var filters = _filterList;
                 if (filters.Length == 0)
@@ -246,7 +246,7 @@ namespace BelriFen.ApplicationMonitoring
                     {
                         Interlocked.Increment(ref _exceptionsMatchedFilter);
 
-                        if (f.LastAttempted < maxAttemptedTime)
+                        if (f.LastAttempted < now.Subtract(f.MinAttemptPeriod))
                             return f;
 
                         Interlocked.Increment(ref _exceptionsSkippedMinPeriod);
@@ -268,13 +268,11 @@ namespace BelriFen.ApplicationMonitoring
                 this.LastAttempted = lastAttemptedTime;
 
                 this.MatchesAll = String.IsNullOrEmpty(this.MessageSubstring) && String.IsNullOrEmpty(this.StackSubstring);
-                // A zero or negative period falls back to the global per-error default. Note that
-                // OnException compares against the global MinAttemptPeriodPerError, not this
-                // value.
+                // A zero or negative period falls back to the global per-error default.
                 this.MinAttemptPeriod = minAttemptPeriod > TimeSpan.Zero ? minAttemptPeriod : ErrorDebugger.MinAttemptPeriodPerError;
             }
 
-            public ErrorFilter()
+            public ErrorFilter() : this(null, null, DateTime.MinValue, TimeSpan.Zero)
             {
                 this.MinAttemptPeriod = ErrorDebugger.MinAttemptPeriodPerError;
             }
@@ -365,9 +363,9 @@ namespace BelriFen.ApplicationMonitoring
                     var errorFilters = s_errorFilters;
                     if (errorFilters != null)
                     {
-                        // A filter qualifies only if its LastAttempted time is before this cutoff;
-                        // with the 20 hour default, now minus 20 hours.
-                        var minAttemptTime = DateTime.UtcNow.Subtract(MinAttemptPeriodPerError);
+                        // A filter qualifies only if its LastAttempted time is before now minus its
+                        // own MinAttemptPeriod; with the 20 hour default, now minus 20 hours.
+                        var now = DateTime.UtcNow;
                         var error = args.Exception;
                         var errorType = error.GetType();
 
@@ -382,7 +380,7 @@ namespace BelriFen.ApplicationMonitoring
                             {
                                 Interlocked.Increment(ref _exceptionsMatchedSet);
 
-                                var filter = filterSet.MatchesFilter(error, minAttemptTime);
+                                var filter = filterSet.MatchesFilter(error, now);
                                 if (filter != null)
                                     TryDiagnoseException(error, filter);
 
@@ -449,9 +447,10 @@ namespace BelriFen.ApplicationMonitoring
                         Interlocked.Increment(ref _exceptionsAttemptedToDiagnose);
 
                         stopWatch.Start();
-                        // Set before Launch so that both the global gap and the status report
-                        // reflect the attempt even if Launch fails or blocks.
+                        // Set before Launch so that the global gap, the filter's own period and the
+                        // status report reflect the attempt even if Launch fails or blocks.
                         s_lastDiagnoseAttempt = DateTime.UtcNow;
+                        exceptionFilterMatched.OnAttempted(s_lastDiagnoseAttempt);
 
                         // Debugger.Launch blocks this thread until a debugger attaches or the
                         // prompt is declined.

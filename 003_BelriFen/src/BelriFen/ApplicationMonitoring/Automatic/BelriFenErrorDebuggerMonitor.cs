@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization.Json;
 using System.Threading;
 using System.Web;
@@ -35,6 +36,7 @@ namespace BelriFen.ApplicationMonitoring.Automatic
             _stopEvent = new ManualResetEvent(false);
             _stoppedEvent = new ManualResetEvent(false);
             _siteName = HostingEnvironment.SiteName;
+            WriteStatusToDisk = true;
             // Throws ArgumentException unless the application id has the "/LM/W3SVC/..." form, so
             // construction fails before anything is queued.
             _applicationVirtualPath = GetApplicationVirtualPath(HostingEnvironment.ApplicationID);
@@ -134,7 +136,10 @@ namespace BelriFen.ApplicationMonitoring.Automatic
                                 try
                                 {
                                     var status = ErrorDebugger.GetStatus();
-                                    WriteStatusFile(status);
+                                    if (WriteStatusToDisk)
+                                    {
+                                        WriteStatusFile(status);
+                                    }
                                 }
                                 catch (Exception)
                                 {
@@ -236,7 +241,19 @@ namespace BelriFen.ApplicationMonitoring.Automatic
                         if (type == null)
                         {
                             var baseExceptionType = typeof(Exception);
-                            type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(x => x.GetTypes()).FirstOrDefault(x => baseExceptionType.IsAssignableFrom(x) && string.Equals(x.Name, es.Type, StringComparison.OrdinalIgnoreCase));
+                            // An assembly some of whose types cannot be loaded still offers the others,
+                            // and only a type with the name asked for is loaded further.
+                            type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(x =>
+                            {
+                                try
+                                {
+                                    return x.GetTypes();
+                                }
+                                catch (ReflectionTypeLoadException e)
+                                {
+                                    return e.Types;
+                                }
+                            }).FirstOrDefault(x => x != null && string.Equals(x.Name, es.Type, StringComparison.OrdinalIgnoreCase) && baseExceptionType.IsAssignableFrom(x));
                         }
                         if (type != null)
                         {

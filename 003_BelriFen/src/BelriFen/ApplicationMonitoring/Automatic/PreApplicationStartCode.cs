@@ -41,8 +41,9 @@ namespace BelriFen.ApplicationMonitoring.Automatic
         private static BelriFenErrorDebuggerMonitor s_errorDebugger;
 
         /// <summary>
-        /// Reads appSettings once per AppDomain. Any exception stops reading, and flags not yet
-        /// assigned keep their field default of false rather than the defaults set below.
+        /// Reads appSettings once per AppDomain. A value that does not parse is ignored and the
+        /// default stays; any other exception stops reading, and flags not yet assigned keep their
+        /// field default of false rather than the defaults set below.
         /// </summary>
         static PreApplicationStartCode()
         {
@@ -52,14 +53,14 @@ namespace BelriFen.ApplicationMonitoring.Automatic
                 if (!String.IsNullOrEmpty(throwAppCfgStr))
                 {
                     // "auto" follows the compilation debug flag. Any other value must parse as a
-                    // bool, or reading stops here.
+                    // bool, or the start error is not thrown.
                     if (String.Equals("auto", throwAppCfgStr, StringComparison.OrdinalIgnoreCase))
                     {
                         s_throwStartException = ((CompilationSection)WebConfigurationManager.GetSection("system.web/compilation")).Debug;
                     }
                     else
                     {
-                        s_throwStartException = bool.Parse(throwAppCfgStr);
+                        bool.TryParse(throwAppCfgStr, out s_throwStartException);
                     }
                 }
                 s_trackViews = true;
@@ -92,17 +93,18 @@ namespace BelriFen.ApplicationMonitoring.Automatic
                 }
 
                 string errorDebuggingMinPeriodStr = WebConfigurationManager.AppSettings[ErrorDebuggingMinPeriodSettingName];
-                if (!String.IsNullOrEmpty(errorDebuggingMinPeriodStr))
+                TimeSpan errorDebuggingMinPeriod;
+                if (!String.IsNullOrEmpty(errorDebuggingMinPeriodStr) && TimeSpan.TryParse(errorDebuggingMinPeriodStr, out errorDebuggingMinPeriod))
                 {
-                    // TimeSpan format, e.g. "00:05:00" is five minutes. A malformed value stops
-                    // reading of the later settings.
-                    ErrorDebugger.MinAttemptPeriod = TimeSpan.Parse(errorDebuggingMinPeriodStr);
+                    // TimeSpan format, e.g. "00:05:00" is five minutes. A malformed value keeps
+                    // the default.
+                    ErrorDebugger.MinAttemptPeriod = errorDebuggingMinPeriod;
                 }
                 
                 string errorDebuggingMinPeriodPerErrorStr = WebConfigurationManager.AppSettings[ErrorDebuggingMinPeriodPerErrorSettingName];
-                if (!String.IsNullOrEmpty(errorDebuggingMinPeriodPerErrorStr))
+                if (!String.IsNullOrEmpty(errorDebuggingMinPeriodPerErrorStr) && TimeSpan.TryParse(errorDebuggingMinPeriodPerErrorStr, out errorDebuggingMinPeriod))
                 {
-                    ErrorDebugger.MinAttemptPeriodPerError = TimeSpan.Parse(errorDebuggingMinPeriodPerErrorStr);
+                    ErrorDebugger.MinAttemptPeriodPerError = errorDebuggingMinPeriod;
                 }
 
                 // Only enable issue monitoring if the setting is unset or set to "true".

@@ -57,6 +57,14 @@ namespace VelvoTro.Sentinel.Agent.WinDbgSvc
         }
 
         /// <summary>
+        /// Settings that compare equal share their Id, and so their hash code.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            return Id.GetHashCode();
+        }
+
+        /// <summary>
         /// A shallow copy is enough: every member is a string, Guid, number or nullable DateTime,
         /// so the copy shares nothing mutable.
         /// </summary>

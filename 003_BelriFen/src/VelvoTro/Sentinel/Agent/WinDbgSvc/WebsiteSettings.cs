@@ -78,5 +78,10 @@ namespace VelvoTro.Sentinel.Agent.WinDbgSvc
             return string.Equals(this.Name, other.Name)
                 && ( (Errors == null && other.Errors == null) || (Errors != null && other.Errors != null && Errors.SequenceEqual(other.Errors)) );
         }
+
+        public override int GetHashCode()
+        {
+            return Name != null ? Name.GetHashCode() : 0;
+        }
     }
 }

@@ -286,9 +286,9 @@ namespace BelriFen.ApplicationMonitoring
          /// internal method to attempt matching the filter set for an exception.
          /// </summary>
          /// <param name="error">The error Exception being handled by the filter.</param>
-         /// <param name="maxAttemptedTime">The maximum time to wait since the filter was last attempted</param>
+         /// <param name="now">The current time, from which each filter's MinAttemptPeriod is counted back</param>
          /// <returns></returns>
-         internal ErrorDebugger.ErrorFilter MatchesFilter(Exception error, DateTime maxAttemptedTime)
+         internal ErrorDebugger.ErrorFilter MatchesFilter(Exception error, DateTime now)
          {
             // The snapshot is read once, so a filter added or removed during the loop does not
             // affect this pass.
@@ -300,10 +300,10 @@ namespace BelriFen.ApplicationMonitoring
                if (filter != null && filter.Matches(error))
                {
                   Interlocked.Increment(ref _exceptionsMatchedFilter);
-                  // maxAttemptedTime is now minus MinAttemptPeriodPerError, the global value, not
-                  // the filter's own MinAttemptPeriod. With 20 hours, a filter last tried at 09:00
-                  // UTC matches again only after 05:00 UTC the next day.
-                  if (filter.LastAttempted < maxAttemptedTime)
+                  // The filter's own MinAttemptPeriod, MinAttemptPeriodPerError unless it was given
+                  // one. With 20 hours, a filter last tried at 09:00 UTC matches again only after
+                  // 05:00 UTC the next day.
+                  if (filter.LastAttempted < now.Subtract(filter.MinAttemptPeriod))
                   {
                      return filter;
                   }
@@ -454,7 +454,7 @@ namespace BelriFen.ApplicationMonitoring
 
                if (s_errorFilters != null)
                {
-                  var oldest = DateTime.UtcNow.Subtract(MinAttemptPeriodPerError);
+                  var now = DateTime.UtcNow;
 
                   Exception error = args.Exception;
                   Type exceptionType = error.GetType();
@@ -467,7 +467,7 @@ namespace BelriFen.ApplicationMonitoring
                      if (exceptionFilters != null && exceptionFilters.ExceptionType.Equals(exceptionType))
                      {
                         Interlocked.Increment(ref _exceptionsMatchedSet);
-                        var filter = exceptionFilters.MatchesFilter(error, oldest);
+                        var filter = exceptionFilters.MatchesFilter(error, now);
                         if (filter != null)
                         {
                            TryDiagnoseException(error, filter);
@@ -545,9 +545,10 @@ namespace BelriFen.ApplicationMonitoring
 
                   Interlocked.Increment(ref ErrorDebugger._exceptionsAttemptedToDiagnose);
                   sw.Start();
-                  // The attempt time is set before the launch, so the global throttle applies even
-                  // if the launch fails.
+                  // The attempt time is set before the launch, so the global throttle and the
+                  // filter's own throttle apply even if the launch fails.
                   s_lastDiagnoseAttempt = DateTime.UtcNow;
+                  exceptionFilterMatched.OnAttempted(s_lastDiagnoseAttempt);
 
                   // Debugger.Launch blocks this thread while the debugger prompt or attach is in
                   // progress; the elapsed time is reported to OnDiagnosed.
@@ -652,9 +653,9 @@ namespace BelriFen.ApplicationMonitoring
          /// <summary>
          /// Creates an empty error filter.
          /// </summary>
-         public ErrorFilter()
+         public ErrorFilter() : this(null, null, DateTime.MinValue, TimeSpan.Zero)
          {
-            // This constructor leaves Id null, and a null key throws in ErrorFilterSet.AddFilter.
+            // Like a filter with no substrings, it matches every exception under the Id "-|-".
             MinAttemptPeriod = ErrorDebugger.MinAttemptPeriodPerError;
          }
 

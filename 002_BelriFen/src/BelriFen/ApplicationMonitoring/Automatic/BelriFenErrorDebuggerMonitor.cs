@@ -34,6 +34,7 @@ namespace BelriFen.ApplicationMonitoring.Automatic
             _stopEvent = new ManualResetEvent(false);
             _stoppedEvent = new ManualResetEvent(false);
             _siteName = System.Web.Hosting.HostingEnvironment.SiteName;
+            WriteStatusToDisk = true;
             // Throws ArgumentException when ApplicationID is empty or not of the form
             // "/LM/W3SVC/<id>/...", so construction fails outside IIS hosting.
             _applicationVirtualPath = GetApplicationVirtualPath(System.Web.Hosting.HostingEnvironment.ApplicationID);
@@ -136,7 +137,10 @@ namespace BelriFen.ApplicationMonitoring.Automatic
                                 try
                                 {
                                     var status = ErrorDebugger.GetStatus();
-                                    WriteStatusFile(status);
+                                    if (WriteStatusToDisk)
+                                    {
+                                        WriteStatusFile(status);
+                                    }
                                 }
                                 catch (Exception)
                                 {
@@ -240,13 +244,27 @@ namespace BelriFen.ApplicationMonitoring.Automatic
                         {
                             var baseExceptionType = typeof(Exception);
 
+                            // An assembly some of whose types cannot be loaded still offers the others,
+                            // and only a type with the name asked for is loaded further.
                             exceptionType = AppDomain.CurrentDomain
                                                 .GetAssemblies()
-                                                .SelectMany(x => x.GetTypes())
+                                                .SelectMany(x =>
+                                                {
+                                                    try
+                                                    {
+                                                        return x.GetTypes();
+                                                    }
+                                                    catch (ReflectionTypeLoadException e)
+                                                    {
+                                                        return e.Types;
+                                                    }
+                                                })
                                                 .FirstOrDefault(x =>
-                                                                    baseExceptionType.IsAssignableFrom(x)
+                                                                    x != null
                                                                     &&
-                                                                    String.Equals(x.Name, es.Type, StringComparison.OrdinalIgnoreCase));
+                                                                    String.Equals(x.Name, es.Type, StringComparison.OrdinalIgnoreCase)
+                                                                    &&
+                                                                    baseExceptionType.IsAssignableFrom(x));
                         }
 
                         if (exceptionType != null)

@@ -34,7 +34,7 @@ namespace BelriFen.ApplicationMonitoring.Automatic
                 if (!string.IsNullOrEmpty(cse))
                 {
                     // "auto" throws start errors only when compilation debug is on; any other
-                    // value must parse as a Boolean.
+                    // value must parse as a Boolean, or start errors are not thrown.
                     if ("auto".Equals(cse, StringComparison.OrdinalIgnoreCase))
                     {
                         // throw in debug builds
@@ -42,7 +42,7 @@ namespace BelriFen.ApplicationMonitoring.Automatic
                     }
                     else
                     {
-                        s_throwStartException = Boolean.Parse(cse);
+                        Boolean.TryParse(cse, out s_throwStartException);
                     }
                 }
 
@@ -54,16 +54,17 @@ namespace BelriFen.ApplicationMonitoring.Automatic
                     s_enableErrorDebugging = false;
                 }
                 var minDebugPeriod = WebConfigurationManager.AppSettings[ErrorDebuggingMinPeriodSettingName];
-                if (!String.IsNullOrEmpty(minDebugPeriod))
+                TimeSpan period;
+                if (!String.IsNullOrEmpty(minDebugPeriod) && TimeSpan.TryParse(minDebugPeriod, out period))
                 {
                     // TimeSpan.Parse format, e.g. "00:05:00" is five minutes; an invalid value
-                    // throws and skips the remaining settings below.
-                    ErrorDebugger.MinAttemptPeriod = TimeSpan.Parse(minDebugPeriod);
+                    // keeps the default.
+                    ErrorDebugger.MinAttemptPeriod = period;
                 }
                 var minDebugPeriodPerError = WebConfigurationManager.AppSettings[ErrorDebuggingMinPeriodPerErrorSettingName];
-                if (!String.IsNullOrEmpty(minDebugPeriodPerError))
+                if (!String.IsNullOrEmpty(minDebugPeriodPerError) && TimeSpan.TryParse(minDebugPeriodPerError, out period))
                 {
-                    ErrorDebugger.MinAttemptPeriodPerError = TimeSpan.Parse(minDebugPeriodPerError);
+                    ErrorDebugger.MinAttemptPeriodPerError = period;
                 }
 
                 s_enableIssueMonitoring = true; // default on (user opt-out through web.config)

@@ -36,7 +36,7 @@ namespace VelvoTro.Sentinel.Agent.WinDbgSvc
 
         /// <summary>
         /// Equality ignores LastAttemptedTime, so two entries differing only in last attempt
-        /// compare equal. GetHashCode is not overridden.
+        /// compare equal. GetHashCode follows Equals through the Id.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -57,6 +57,10 @@ namespace VelvoTro.Sentinel.Agent.WinDbgSvc
             }
             // For non-ErrorSettings objects this falls back to reference equality.
             return base.Equals(obj);
+        }
+        public override int GetHashCode()
+        {
+            return this.Id.GetHashCode();
         }
         internal ErrorSettings Clone()
         {
@@ -144,6 +148,11 @@ namespace VelvoTro.Sentinel.Agent.WinDbgSvc
                 }
             }
             return false;
+        }
+
+        public override int GetHashCode()
+        {
+            return this.Name != null ? this.Name.GetHashCode() : 0;
         }
     }
 }

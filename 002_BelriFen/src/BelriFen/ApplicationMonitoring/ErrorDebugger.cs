@@ -655,8 +655,8 @@ namespace BelriFen.ApplicationMonitoring
          /// </summary>
          public ErrorFilter() : this(null, null, DateTime.MinValue, TimeSpan.Zero)
          {
-            // Like a filter with no substrings, it matches every exception under the Id "-|-".
-            MinAttemptPeriod = ErrorDebugger.MinAttemptPeriodPerError;
+            // Like a filter with no substrings, it matches every exception under the Id "-|-"
+            // and takes the per-error period.
          }
 
          /// <summary>

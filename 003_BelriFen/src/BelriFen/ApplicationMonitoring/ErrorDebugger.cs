@@ -274,7 +274,8 @@ namespace BelriFen.ApplicationMonitoring
 
             public ErrorFilter() : this(null, null, DateTime.MinValue, TimeSpan.Zero)
             {
-                this.MinAttemptPeriod = ErrorDebugger.MinAttemptPeriodPerError;
+                // Like a filter with no substrings, it matches every exception under the Id "-|-"
+                // and takes the per-error period.
             }
 
             /// <summary>

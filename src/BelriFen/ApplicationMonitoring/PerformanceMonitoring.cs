@@ -19,25 +19,25 @@ namespace BelriFen.ApplicationMonitoring
 		/// </summary>
 		internal class FinalizerDetector
 		{
-			private System.Diagnostics.Stopwatch _timer;
+			private Stopwatch _timer;
 
 			public FinalizerDetector()
 			{
-				System.Threading.Interlocked.Increment(ref PerformanceMonitoring.s_finalizersCreated);
-				this._timer = new System.Diagnostics.Stopwatch();
+				Interlocked.Increment(ref s_finalizersCreated);
+				this._timer = new Stopwatch();
 				this._timer.Start();
 			}
 
 			~FinalizerDetector()
 			{
-				System.Threading.Interlocked.Increment(ref PerformanceMonitoring.s_finalizersDestroyed);
+				Interlocked.Increment(ref s_finalizersDestroyed);
 				try
 				{
 					this._timer.Stop();
 				}
 				finally
 				{
-					PerformanceMonitoring.FinalizerFinished(this._timer.ElapsedMilliseconds);
+					FinalizerFinished(this._timer.ElapsedMilliseconds);
 				}
 			}
 		}
@@ -50,7 +50,7 @@ namespace BelriFen.ApplicationMonitoring
 		{
 			public void Stop(bool immediate)
 			{
-				System.Threading.ManualResetEvent stoppingEvent = PerformanceMonitoring.s_stoppingEvent;
+				ManualResetEvent stoppingEvent = s_stoppingEvent;
 				if (stoppingEvent != null)
 				{
 					stoppingEvent.Set();
@@ -106,25 +106,23 @@ namespace BelriFen.ApplicationMonitoring
 		{
 			// Unlocked fast path. The flag is re-checked under s_initLock before a thread is
 			// started.
-			if (PerformanceMonitoring.s_inited)
+			if (s_inited)
 			{
 				return;
 			}
-			object lockFlag = PerformanceMonitoring.s_initLock;
-			Monitor.Enter(lockFlag);
-			try
+			lock (s_initLock)
 			{
-				if (!PerformanceMonitoring.s_inited)
+				if (!s_inited)
 				{
 					Process currentProcess = Process.GetCurrentProcess();
 					string mutexName = "BelriFen.ApplicationMonitoring.PerformanceMonitoring:" + currentProcess.ProcessName + ":" + currentProcess.Id;
-					PerformanceMonitoring.InstanceName = string.Format("{0}_{1}", PerformanceMonitoring.CleanInstanceName(currentProcess.ProcessName), currentProcess.Id);
+					InstanceName = string.Format("{0}_{1}", CleanInstanceName(currentProcess.ProcessName), currentProcess.Id);
 					bool ok = false;
 					try
 					{
 						// Set before the thread starts so concurrent callers return at once. The
 						// thread clears it on exit, which allows monitoring to be restarted later.
-						PerformanceMonitoring.s_inited = true;
+						s_inited = true;
 						Thread thread = new Thread(() =>
 						{
 							bool ownsMutex = false;
@@ -137,41 +135,41 @@ namespace BelriFen.ApplicationMonitoring
 								// monitoring.
 								for (int i = 0; i < 100; i++)
 								{
-									PerformanceMonitoring.s_mutex = new Mutex(true, mutexName, out ownsMutex);
+									s_mutex = new Mutex(true, mutexName, out ownsMutex);
 									if (ownsMutex)
 									{
 										break;
 									}
-									PerformanceMonitoring.s_mutex.Close();
+									s_mutex.Close();
 									Thread.Sleep(100);
 								}
 								if (ownsMutex)
 								{
-									PerformanceMonitoring.Initialize();
-									PerformanceMonitoring.OnMonitorPerformance();
+									Initialize();
+									OnMonitorPerformance();
 								}
 							}
 							finally
 							{
 								try
 								{
-									if (ownsMutex && PerformanceMonitoring.s_mutex != null)
+									if (ownsMutex && s_mutex != null)
 									{
 										try
 										{
-											PerformanceMonitoring.s_mutex.ReleaseMutex();
+											s_mutex.ReleaseMutex();
 										}
 										finally
 										{
-											PerformanceMonitoring.s_mutex.Close();
+											s_mutex.Close();
 										}
 									}
 								}
 								finally
 								{
-									PerformanceMonitoring.s_mutex = null;
-									PerformanceMonitoring.s_inited = false;
-									PerformanceMonitoring.s_monitoringThread = null;
+									s_mutex = null;
+									s_inited = false;
+									s_monitoringThread = null;
 								}
 							}
 						}, 1048576);
@@ -184,56 +182,52 @@ namespace BelriFen.ApplicationMonitoring
 					{
 						if (!ok)
 						{
-							PerformanceMonitoring.s_mutex = null;
-							PerformanceMonitoring.s_inited = false;
-							PerformanceMonitoring.s_monitoringThread = null;
+							s_mutex = null;
+							s_inited = false;
+							s_monitoringThread = null;
 						}
 					}
 				}
-			}
-			finally
-			{
-				Monitor.Exit(lockFlag);
 			}
 		}
 
 		private static void Initialize()
 		{
-			PerformanceMonitoring.s_lastFinalizerDelayMs = 0L;
-			PerformanceMonitoring.s_lastThreadPoolDelayMs = 0L;
-			PerformanceMonitoring.s_stoppingEvent = new ManualResetEvent(false);
+			s_lastFinalizerDelayMs = 0L;
+			s_lastThreadPoolDelayMs = 0L;
+			s_stoppingEvent = new ManualResetEvent(false);
 			if (HostingEnvironment.IsHosted)
 			{
-				HostingEnvironment.RegisterObject(new PerformanceMonitoring.StopMonitoringObject());
+				HostingEnvironment.RegisterObject(new StopMonitoringObject());
 			}
-			PerformanceMonitoring.InitializePerformanceCounters();
+			InitializePerformanceCounters();
 		}
 
 		private static void OnMonitorPerformance()
 		{
 			do
 			{
-				PerformanceMonitoring.Iterations++;
+				Iterations++;
 				try
 				{
-					PerformanceMonitoring.OnMonitorPerformanceIteration();
+					OnMonitorPerformanceIteration();
 				}
 				catch (Exception err)
 				{
-					PerformanceMonitoring.IterationsFailed++;
-					PerformanceMonitoring.LastError = err;
-					PerformanceMonitoring.LastErrorTime = DateTime.Now;
+					IterationsFailed++;
+					LastError = err;
+					LastErrorTime = DateTime.Now;
 				}
 			}
-			while (!PerformanceMonitoring.s_stoppingEvent.WaitOne(1000));
+			while (!s_stoppingEvent.WaitOne(1000));
 		}
 
 		private static void OnMonitorPerformanceIteration()
 		{
 			// Forces one collection on the first iteration, then at most one every 5 minutes.
-			PerformanceMonitoring.PerformGCCollectIfNeeded(!PerformanceMonitoring.s_initialGcCollectPerformed);
-			PerformanceMonitoring.MeasureFinalizerDelayNotThreadSafe();
-			PerformanceMonitoring.MeasureThreadPoolDelayNotThreadSafe();
+			PerformGCCollectIfNeeded(!s_initialGcCollectPerformed);
+			MeasureFinalizerDelayNotThreadSafe();
+			MeasureThreadPoolDelayNotThreadSafe();
 			int minWorkerThreads;
 			int minIoThreads;
 			ThreadPool.GetMinThreads(out minWorkerThreads, out minIoThreads);
@@ -246,39 +240,39 @@ namespace BelriFen.ApplicationMonitoring
 			// Busy threads are max minus available, clamped at zero.
 			int busyWorkerThreads = Math.Max(0, maxWorkerThreads - availableWorkerThreads);
 			int busyIoThreads = Math.Max(0, maxIoThreads - availableIoThreads);
-			long finalizerDelayMs = PerformanceMonitoring.s_lastFinalizerDelayMs;
-			long finalizerCurrentDelay = PerformanceMonitoring.s_finalizerTimer.ElapsedMilliseconds;
+			long finalizerDelayMs = s_lastFinalizerDelayMs;
+			long finalizerCurrentDelay = s_finalizerTimer.ElapsedMilliseconds;
 			// A finalizer still pending is reported with its running wait when that exceeds the
 			// last completed delay. The thread-pool delay below follows the same rule.
 			if (finalizerCurrentDelay > finalizerDelayMs)
 			{
 				finalizerDelayMs = finalizerCurrentDelay;
 			}
-			long workItemDelayMs = PerformanceMonitoring.s_lastThreadPoolDelayMs;
-			long threadPoolCurrentDelay = PerformanceMonitoring.s_threadPoolTimer.ElapsedMilliseconds;
+			long workItemDelayMs = s_lastThreadPoolDelayMs;
+			long threadPoolCurrentDelay = s_threadPoolTimer.ElapsedMilliseconds;
 			if (threadPoolCurrentDelay > workItemDelayMs)
 			{
 				workItemDelayMs = threadPoolCurrentDelay;
 			}
-			PerformanceMonitoring.TryMakeSureInstancePublished();
-			PerformanceMonitoring.UpdateCounter("Min worker threads", (long)minWorkerThreads);
-			PerformanceMonitoring.UpdateCounter("Min io threads", (long)minIoThreads);
-			PerformanceMonitoring.UpdateCounter("Max worker threads", (long)maxWorkerThreads);
-			PerformanceMonitoring.UpdateCounter("Max io threads", (long)maxIoThreads);
-			PerformanceMonitoring.UpdateCounter("Active worker threads", (long)busyWorkerThreads);
-			PerformanceMonitoring.UpdateCounter("Active io threads", (long)busyIoThreads);
-			PerformanceMonitoring.UpdateCounter("Thread pool delay", workItemDelayMs);
-			PerformanceMonitoring.UpdateCounter("Finalizer delay", finalizerDelayMs);
+			TryMakeSureInstancePublished();
+			UpdateCounter("Min worker threads", minWorkerThreads);
+			UpdateCounter("Min io threads", minIoThreads);
+			UpdateCounter("Max worker threads", maxWorkerThreads);
+			UpdateCounter("Max io threads", maxIoThreads);
+			UpdateCounter("Active worker threads", busyWorkerThreads);
+			UpdateCounter("Active io threads", busyIoThreads);
+			UpdateCounter("Thread pool delay", workItemDelayMs);
+			UpdateCounter("Finalizer delay", finalizerDelayMs);
 		}
 
 		private static void PerformGCCollectIfNeeded(bool force)
 		{
-			if (PerformanceMonitoring.s_gcCollectTimer.ElapsedMilliseconds > 300000L | force)
+			if (s_gcCollectTimer.ElapsedMilliseconds > 300000L || force)
 			{
 				GC.Collect();
-				PerformanceMonitoring.s_initialGcCollectPerformed = true;
-				PerformanceMonitoring.s_gcCollectTimer.Reset();
-				PerformanceMonitoring.s_gcCollectTimer.Start();
+				s_initialGcCollectPerformed = true;
+				s_gcCollectTimer.Reset();
+				s_gcCollectTimer.Start();
 			}
 		}
 
@@ -288,60 +282,57 @@ namespace BelriFen.ApplicationMonitoring
 		/// </summary>
 		private static void TryMakeSureInstancePublished(bool force = false)
 		{
-			if (PerformanceMonitoring.s_instanceCheckTimer.ElapsedMilliseconds > 60000L | force)
+			if (s_instanceCheckTimer.ElapsedMilliseconds > 60000L || force)
 			{
-				bool exists = false;
+				bool recreate = false;
 				try
 				{
 					try
 					{
-						// The flag is true when the instance does not exist, despite its name.
-						if (!PerformanceCounterCategory.InstanceExists(PerformanceMonitoring.InstanceName, "BelriFen Process"))
+						if (!PerformanceCounterCategory.InstanceExists(InstanceName, PerfCounterCategoryName))
 						{
-							exists = true;
+							recreate = true;
 						}
 					}
 					catch (Exception)
 					{
-						exists = true;
+						recreate = true;
 					}
-					if (exists)
+					if (recreate)
 					{
-						PerformanceMonitoring.InitializePerformanceCounters();
+						InitializePerformanceCounters();
 					}
 				}
 				catch (Exception)
 				{
 				}
-				PerformanceMonitoring.s_instanceCheckTimer.Reset();
-				PerformanceMonitoring.s_instanceCheckTimer.Start();
+				s_instanceCheckTimer.Reset();
+				s_instanceCheckTimer.Start();
 			}
 		}
 
 		private static void InitializePerformanceCounters()
 		{
-			if (PerformanceMonitoring.s_counters != null)
+			if (s_counters != null)
 			{
-				foreach (PerformanceCounter counter in PerformanceMonitoring.s_counters.Values)
+				foreach (PerformanceCounter counter in s_counters.Values)
 				{
 					counter.Dispose();
 				}
 			}
-			PerformanceMonitoring.s_counters = new Dictionary<string, PerformanceCounter>();
-			string[] array = PerformanceMonitoring.s_counterNames;
-			for (int i = 0; i < array.Length; i++)
+			s_counters = new Dictionary<string, PerformanceCounter>();
+			foreach (string counterName in s_counterNames)
 			{
-				string counterName = array[i];
-				PerformanceMonitoring.AddCounter(counterName);
+				AddCounter(counterName);
 			}
-			PerformanceMonitoring.s_instanceCheckTimer.Reset();
-			PerformanceMonitoring.s_instanceCheckTimer.Start();
+			s_instanceCheckTimer.Reset();
+			s_instanceCheckTimer.Start();
 		}
 
 		private static PerformanceCounter GetCounter(string name)
 		{
 			PerformanceCounter result = null;
-			if (PerformanceMonitoring.s_counters.TryGetValue(name, out result))
+			if (s_counters.TryGetValue(name, out result))
 			{
 				return result;
 			}
@@ -350,7 +341,7 @@ namespace BelriFen.ApplicationMonitoring
 
 		private static void UpdateCounter(string name, long value)
 		{
-			PerformanceCounter counter = PerformanceMonitoring.GetCounter(name);
+			PerformanceCounter counter = GetCounter(name);
 			if (counter != null)
 			{
 				counter.RawValue = value;
@@ -361,13 +352,13 @@ namespace BelriFen.ApplicationMonitoring
 		{
 			PerformanceCounter newCounter = new PerformanceCounter
 			{
-				CategoryName = "BelriFen Process",
+				CategoryName = PerfCounterCategoryName,
 				CounterName = name,
 				InstanceName = PerformanceMonitoring.InstanceName,
 				ReadOnly = false,
 				InstanceLifetime = PerformanceCounterInstanceLifetime.Process
 			};
-			PerformanceMonitoring.s_counters.Add(name, newCounter);
+			s_counters.Add(name, newCounter);
 		}
 
 		private static string CleanInstanceName(string name)
@@ -378,18 +369,16 @@ namespace BelriFen.ApplicationMonitoring
 		private static void MeasureFinalizerDelayNotThreadSafe()
 		{
 			bool createFinalizerDetect = false;
-			object lockFlag = PerformanceMonitoring.s_lightweightLock;
-			Monitor.Enter(lockFlag);
-			try
+			lock (s_lightweightLock)
 			{
 				// Only one detector is outstanding at a time, because the running timer marks that
 				// one is pending.
-				if (PerformanceMonitoring.s_finalizerTimer.IsRunning)
+				if (s_finalizerTimer.IsRunning)
 				{
-					long currentDelay = PerformanceMonitoring.s_finalizerTimer.ElapsedMilliseconds;
-					if (currentDelay > PerformanceMonitoring.s_lastFinalizerDelayMs)
+					long currentDelay = s_finalizerTimer.ElapsedMilliseconds;
+					if (currentDelay > s_lastFinalizerDelayMs)
 					{
-						PerformanceMonitoring.s_lastFinalizerDelayMs = currentDelay;
+						s_lastFinalizerDelayMs = currentDelay;
 					}
 				}
 				else
@@ -397,47 +386,35 @@ namespace BelriFen.ApplicationMonitoring
 					createFinalizerDetect = true;
 				}
 			}
-			finally
-			{
-				Monitor.Exit(lockFlag);
-			}
 			if (createFinalizerDetect)
 			{
 				// Started outside the lock, so the finalizer's Reset can race this Start.
-				PerformanceMonitoring.s_finalizerTimer.Start();
-				new PerformanceMonitoring.FinalizerDetector();
+				s_finalizerTimer.Start();
+				new FinalizerDetector();
 			}
 		}
 
 		private static void FinalizerFinished(long elapsedMilliseconds)
 		{
-			object lockFlag = PerformanceMonitoring.s_lightweightLock;
-			Monitor.Enter(lockFlag);
-			try
+			lock (s_lightweightLock)
 			{
 				// Reset stops the timer, which lets the next iteration create a new detector.
-				PerformanceMonitoring.s_finalizerTimer.Reset();
-				PerformanceMonitoring.s_lastFinalizerDelayMs = elapsedMilliseconds;
-			}
-			finally
-			{
-				Monitor.Exit(lockFlag);
+				s_finalizerTimer.Reset();
+				s_lastFinalizerDelayMs = elapsedMilliseconds;
 			}
 		}
 
 		private static void MeasureThreadPoolDelayNotThreadSafe()
 		{
 			bool queue = false;
-			object lockFlag = PerformanceMonitoring.s_lightweightLock;
-			Monitor.Enter(lockFlag);
-			try
+			lock (s_lightweightLock)
 			{
-				if (PerformanceMonitoring.s_threadPoolTimer.IsRunning)
+				if (s_threadPoolTimer.IsRunning)
 				{
-					long currentDelay = PerformanceMonitoring.s_threadPoolTimer.ElapsedMilliseconds;
-					if (currentDelay > PerformanceMonitoring.s_lastThreadPoolDelayMs)
+					long currentDelay = s_threadPoolTimer.ElapsedMilliseconds;
+					if (currentDelay > s_lastThreadPoolDelayMs)
 					{
-						PerformanceMonitoring.s_lastThreadPoolDelayMs = currentDelay;
+						s_lastThreadPoolDelayMs = currentDelay;
 					}
 				}
 				else
@@ -445,35 +422,25 @@ namespace BelriFen.ApplicationMonitoring
 					queue = true;
 				}
 			}
-			finally
-			{
-				Monitor.Exit(lockFlag);
-			}
 			if (queue)
 			{
 				// A new probe work item is queued only when none is pending. Its queue wait
 				// becomes the thread-pool delay.
-				PerformanceMonitoring.s_threadPoolTimer.Start();
-				Interlocked.Increment(ref PerformanceMonitoring.s_threadCallbacksCreated);
-				ThreadPool.QueueUserWorkItem(new WaitCallback(PerformanceMonitoring.OnThreadPoolWorkitemFinished));
+				s_threadPoolTimer.Start();
+				Interlocked.Increment(ref s_threadCallbacksCreated);
+				ThreadPool.QueueUserWorkItem(new WaitCallback(OnThreadPoolWorkitemFinished));
 			}
 		}
 
 		private static void OnThreadPoolWorkitemFinished(object state)
 		{
-			object lockFlag = PerformanceMonitoring.s_lightweightLock;
-			Monitor.Enter(lockFlag);
-			try
+			lock (s_lightweightLock)
 			{
-				Interlocked.Increment(ref PerformanceMonitoring.s_threadCallbacksMade);
-				PerformanceMonitoring.s_threadPoolTimer.Stop();
-				PerformanceMonitoring.s_lastThreadPoolDelayMs = PerformanceMonitoring.s_threadPoolTimer.ElapsedMilliseconds;
-				PerformanceMonitoring.s_threadPoolTimer.Reset();
-				Interlocked.Increment(ref PerformanceMonitoring.s_threadCallbacksFinished);
-			}
-			finally
-			{
-				Monitor.Exit(lockFlag);
+				Interlocked.Increment(ref s_threadCallbacksMade);
+				s_threadPoolTimer.Stop();
+				s_lastThreadPoolDelayMs = s_threadPoolTimer.ElapsedMilliseconds;
+				s_threadPoolTimer.Reset();
+				Interlocked.Increment(ref s_threadCallbacksFinished);
 			}
 		}
 	}

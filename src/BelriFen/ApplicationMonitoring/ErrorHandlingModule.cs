@@ -61,14 +61,12 @@ namespace BelriFen.ApplicationMonitoring
 				}
 
 				//Get some HttpContext and worker request accessors
-				_httpContextType = typeof(HttpContext);
 				// Internal HttpContext.WorkerRequest and HttpWorkerRequest.GetStartTime supply the
 				// time the request arrived. GetRequestStartTime returns DateTime.MinValue when either
 				// is missing.
-				_httpContext_WorkerRequestProperty = _httpContextType.GetProperty("WorkerRequest", BindingFlags.Instance | BindingFlags.NonPublic);
+				_httpContext_WorkerRequestProperty = typeof(HttpContext).GetProperty("WorkerRequest", BindingFlags.Instance | BindingFlags.NonPublic);
 
-				_workerRequestType = typeof(HttpWorkerRequest);
-				_workerRequest_GetStartTimeMethod = _workerRequestType.GetMethod("GetStartTime", BindingFlags.Instance | BindingFlags.NonPublic);
+				_workerRequest_GetStartTimeMethod = typeof(HttpWorkerRequest).GetMethod("GetStartTime", BindingFlags.Instance | BindingFlags.NonPublic);
 			}
 			catch(Exception err)
 			{
@@ -134,11 +132,11 @@ namespace BelriFen.ApplicationMonitoring
 				// Prefers the exception matched to the event log when it is an HttpException,
 				// otherwise the raised one. Any exception other than HttpException is recorded as
 				// status 500.
-				var raiseIfSet = (SetRequestException(new HttpContextWrapper(context), error) as HttpException) ?? (error as HttpException);
+				var httpException = (SetRequestException(new HttpContextWrapper(context), error) as HttpException) ?? (error as HttpException);
 
-				if (raiseIfSet != null)
+				if (httpException != null)
 				{
-					var httpcode = raiseIfSet.GetHttpCode();
+					var httpcode = httpException.GetHttpCode();
 					// Codes below 400 leave the item unset, so redirects and successes are never
 					// reported as error statuses.
 					if(httpcode>=400) context.Items[LogHttpResponseStatusCodeIfRedirectToErrorPage] = httpcode;
@@ -227,7 +225,8 @@ namespace BelriFen.ApplicationMonitoring
 
 				if(DetectErrorHeaders)
 				{
-					foreach (var name in new[] { "LS_ERROR_ID", "LS_ERROR_ID2", "LS_ERROR_CAT", "LS_ERROR_NAME", "LS_ERROR_TYPE", "LS_ERROR_METHOD", "LS_ERROR_MESSAGE", "LS_ERROR_SOURCE" })
+					foreach (var name in new[] { Monitoring.ErrorCategoryIdServerVariableName, Monitoring.ErrorCategoryId2ServerVariableName, Monitoring.ErrorCategoryServerVariableName, Monitoring.ErrorCategoryNameServerVariableName,
+						Monitoring.ErrorTypeServerVariableName, Monitoring.ErrorMethodServerVariableName, Monitoring.ErrorMessageServerVariableName, Monitoring.ErrorSourceLineServerVariableName })
 					{
 						ReplaceResponseHeaderWithServerVariables(context, name);
 					}
@@ -276,7 +275,7 @@ namespace BelriFen.ApplicationMonitoring
 				if (Monitoring.MeasureAppTime && requestMetrics.RequestStartTime != DateTime.MinValue)
 				{
 					applicationTimeMs = (long)DateTime.Now.Subtract(requestMetrics.RequestStartTime).TotalMilliseconds;
-					context.Request.ServerVariables.Set("LS_APPTIME", applicationTimeMs.ToString());
+					context.Request.ServerVariables.Set(Monitoring.AppTimeServerVariableName, applicationTimeMs.ToString());
 				}
 
 				var issue = Monitoring.Issue;
@@ -285,31 +284,31 @@ namespace BelriFen.ApplicationMonitoring
 					// Only an issue created within the last 30 seconds is tagged onto the request.
 					if (issue.CreateTime >= DateTime.UtcNow.AddSeconds(-30))
 					{
-						context.Request.ServerVariables.Set("LS_ISSUE_CODE", issue.Name);
+						context.Request.ServerVariables.Set(Monitoring.IssueCodeServerVariableName, issue.Name);
 					}
 				}
 
-				var longestOperation = context.Items["_LS_LongestTracker"] as Tracker;
+				var longestOperation = context.Items[Monitoring.LongestTrackerItemName] as Tracker;
 				if (longestOperation != null && applicationTimeMs > 0L)
 				{
 					// Only allow values that consume more than 25% of the request time
 					if (longestOperation.Duration >= 0.25 * applicationTimeMs)
 					{
 						var operationName = GetFullyQualifiedTrackerName(longestOperation, Monitoring.MaxTrackerNameLogLength);
-						context.Request.ServerVariables.Set("LS_LONGEST_OP", operationName);
-						context.Request.ServerVariables.Set("LS_LONGEST_OP_DURATION", longestOperation.Duration.ToString());
+						context.Request.ServerVariables.Set(Monitoring.LongestTrackerServerVariableName, operationName);
+						context.Request.ServerVariables.Set(Monitoring.LongestTrackerDurationServerVariableName, longestOperation.Duration.ToString());
 					}
 				}
 
-				var highestCpu = context.Items["_LS_HighestCpuTracker"] as Tracker;
+				var highestCpu = context.Items[Monitoring.HighestCpuTrackerItemName] as Tracker;
 				if (highestCpu != null)
 				{
 					//Get the operation with the highest CPU time
 					if (highestCpu.CpuDuration >= 10)
 					{
 						var operationName = GetFullyQualifiedTrackerName(highestCpu, Monitoring.MaxTrackerNameLogLength);
-						context.Request.ServerVariables.Set("LS_HIGHCPU_OP", operationName);
-						context.Request.ServerVariables.Set("LS_HIGHCPU_OP_TIME", highestCpu.CpuDuration.ToString());
+						context.Request.ServerVariables.Set(Monitoring.HighestCpuTrackerServerVariableName, operationName);
+						context.Request.ServerVariables.Set(Monitoring.HighestCpuTrackerCpuTimeServerVariableName, highestCpu.CpuDuration.ToString());
 					}
 				}
 
@@ -450,12 +449,12 @@ namespace BelriFen.ApplicationMonitoring
 
 		private RequestMetrics GetRequestMetrics(HttpContext context)
 		{
-			RequestMetrics rm = context.Items["AM_RM"] as RequestMetrics;
+			RequestMetrics rm = context.Items[RequestMetricsItemName] as RequestMetrics;
 			if(rm == null)
 			{
 				rm = new RequestMetrics();
 				rm.RequestStartTime = GetRequestStartTime(context);
-				context.Items["AM_RM"] = rm;
+				context.Items[RequestMetricsItemName] = rm;
 			}
 			return rm;
 		}
@@ -482,10 +481,8 @@ namespace BelriFen.ApplicationMonitoring
 			public long ApplicationTimeMs { get; set; }
 		}
 
-		private static Type _httpContextType;
 		private static PropertyInfo _httpContext_WorkerRequestProperty;		
 		
-		private static Type _workerRequestType;
 		private static MethodInfo _workerRequest_GetStartTimeMethod;
 
 		private DateTime GetRequestStartTime(HttpContext context)

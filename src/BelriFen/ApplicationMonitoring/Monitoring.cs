@@ -408,7 +408,7 @@ namespace BelriFen.ApplicationMonitoring
 					{
 						// If this tracker is the parent of the existing one, keep the existing one if it takes at least half of the time of its immediate parent.
 						// Technically not the longest one, but often a more interesting one.
-						if (existing.Parent != null && (object) existing.Parent == (object) tracker)
+						if (existing.Parent != null && existing.Parent == tracker)
 						{
 							if (existing.Duration < 0.5 * tracker.Duration)
 							{
@@ -429,7 +429,7 @@ namespace BelriFen.ApplicationMonitoring
 					Tracker highestCpu = context.Items[HighestCpuTrackerItemName] as Tracker;
 					if (highestCpu != null)
 					{
-						if (highestCpu.Parent != null && (object)highestCpu.Parent == (object)tracker)
+						if (highestCpu.Parent != null && highestCpu.Parent == tracker)
 						{
 							// Not very likely to happen. Highest Cpu consuming tracker usually doesn't spawn trackers (child trackers), kind of the point and if it does
 							// more than one thread of execution will consume CPU and probably have trackers so the parent one will most likely not be the highest one anymore.
@@ -759,7 +759,7 @@ namespace BelriFen.ApplicationMonitoring
 			var exceptionCategoryId2 = GetCategoryId(exceptionType, null, true, true, null, null, exceptionThrowingMethod);
 
 			// Exception category name
-			var exceptionCategoryName = !string.IsNullOrEmpty(exceptionThrowingMethod) ? string.Format("{0} thrown by {1}", exceptionType, exceptionThrowingMethod) : string.Format("{0}", e.GetType().Name);
+			var exceptionCategoryName = !string.IsNullOrEmpty(exceptionThrowingMethod) ? string.Format("{0} thrown by {1}", exceptionType, exceptionThrowingMethod) : exceptionType;
 
 			SetExtension(context, "_ecid", exceptionCategoryId.ToString("N"));
 			SetExtension(context, "_ecid2", exceptionCategoryId2.ToString("N"));
@@ -1093,8 +1093,7 @@ namespace BelriFen.ApplicationMonitoring
 				return;
 			}
 
-			var appendVal = "(LS:" + sb.ToString() + ")";
-			context.Response.AppendToLog(appendVal);
+			context.Response.AppendToLog("(LS:" + extensionsValue + ")");
 
 			// Mark the extensions as flushed to the log
 			context.Items[ExtensionVariablesSetItemName] = true;
@@ -1158,12 +1157,12 @@ namespace BelriFen.ApplicationMonitoring
 		/// </summary>
 		private static void EnableHttpWebRequestMonitoring()
 		{
-			var whttpListener = new HttpWebRequestTraceListener();
+			var httpListener = new HttpWebRequestTraceListener();
 
 			// Reflection is needed to access the internal System.Net.Logging class
 			Type netTypeLogging = System.Reflection.Assembly.LoadWithPartialName("System")
 				.GetTypes().SingleOrDefault(t => t.FullName.Equals("System.Net.Logging"));
-			var dummy = netTypeLogging.GetMethod("InitializeLogging",
+			netTypeLogging.GetMethod("InitializeLogging",
 				BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 
 			// Obtain the web trace source
@@ -1181,7 +1180,7 @@ namespace BelriFen.ApplicationMonitoring
 				source.Switch.Level = SourceLevels.Verbose;
 				source.Listeners.Remove("Default");
 
-				source.Listeners.Add(whttpListener);
+				source.Listeners.Add(httpListener);
 			}
 		}
 
@@ -1348,10 +1347,10 @@ namespace BelriFen.ApplicationMonitoring
             // Locate the first start marker...
             if (!string.IsNullOrEmpty(source))
             {
-                int startIndex = source.IndexOf("(LS:");
+                int startIndex = source.IndexOf(startMarker);
                 if (startIndex >= 0)
                 {
-                    int endIndex = source.IndexOf(")", startIndex);
+                    int endIndex = source.IndexOf(endMarker, startIndex);
                     if (endIndex > startIndex && endIndex < source.Length - 1)
                     {
                         return source.Substring(0, startIndex) + source.Substring(endIndex + 1);
@@ -1374,30 +1373,30 @@ namespace BelriFen.ApplicationMonitoring
                 return s;
             }
 
-            int l = s.Length;
+            int length = s.Length;
 
             // First iteration, computes the extra length needed for replacements of %N.
-            int c = l - 1;
-            int cc = 0;
-            for (int j = 0; j < c; ++j)
+            int lastIndex = length - 1;
+            int placeholderCount = 0;
+            for (int j = 0; j < lastIndex; ++j)
             {
                 if (s[j] == '%' && Char.IsDigit(s[j + 1]))
                 {
-                    ++cc;
+                    ++placeholderCount;
                 }
             }
 
             // No replacements were needed
-            if (0 == cc)
+            if (0 == placeholderCount)
             {
                 return s;
             }
 
             // Second iteration, writes the replacements within the previously computed length.
-            var arr = new char[l + 2 * (cc)];
+            var arr = new char[length + 2 * placeholderCount];
 
             int k = 0;
-            for (int i = 0; i < c; ++i)
+            for (int i = 0; i < lastIndex; ++i)
             {
                 if (s[i] == '%' && Char.IsDigit(s[i + 1]))
                 {
@@ -1410,7 +1409,7 @@ namespace BelriFen.ApplicationMonitoring
                     arr[k++] = s[i];
                 }
             }
-            arr[arr.Length - 1] = s[c];
+            arr[arr.Length - 1] = s[lastIndex];
             return new string(arr);
         }
 
@@ -1422,20 +1421,20 @@ namespace BelriFen.ApplicationMonitoring
             var maxSize = 8000;
             while (count < maxSize && error != null)
             {
-                var exceptionType = ReplaceEventLogInsertionStringPlaceholders(error.Message);
-                count += exceptionType.Length;
+                var message = ReplaceEventLogInsertionStringPlaceholders(error.Message);
+                count += message.Length;
 
                 string stackTrace = null;
-                var count2 = maxSize - count;
-                if (count2 > 0)
+                var remaining = maxSize - count;
+                if (remaining > 0)
                 {
                     // Format the callstack in a string.
                     stackTrace = error.StackTrace;
                     if (!string.IsNullOrEmpty(stackTrace))
                     {
-                        if (stackTrace.Length > count2)
+                        if (stackTrace.Length > remaining)
                         {
-                            stackTrace = stackTrace.Substring(0, count2);
+                            stackTrace = stackTrace.Substring(0, remaining);
                         }
                         writer.Insert(0, "\n");
                         writer.Insert(1, stackTrace);
@@ -1445,7 +1444,7 @@ namespace BelriFen.ApplicationMonitoring
                     writer.Insert(!string.IsNullOrEmpty(stackTrace) ? stackTrace.Length + 1 : 0, "\n\n");
                     count += 2;
                 }
-                writer.Insert(0, exceptionType); // The message goes before its callstack
+                writer.Insert(0, message); // The message goes before its callstack
 
                 // Move to the inner exceptions, which happened at an earlier time in the app and is much more interesting
                 // to diagnose than those closer to the end.

@@ -53,7 +53,7 @@ namespace BelriFen.ApplicationMonitoring
         /// Creates and starts a new tracker.
         /// </summary>
         /// <param name="operationName">Name of operation being tracked. This becomes the operationId.</param>
-        public Tracker(string operationName) : this((string)null, operationName)
+        public Tracker(string operationName) : this(null, operationName)
         {
             // This constructor is intentionally left blank.
         }
@@ -63,7 +63,7 @@ namespace BelriFen.ApplicationMonitoring
         /// </summary>
         /// <param name="operationName">Name of operation being tracked. This becomes the operationId.</param>
         /// <param name="detail">Details to collect about this track call.</param>
-        public Tracker(string operationName, TrackingDetail detail) : this((string)null, operationName, detail)
+        public Tracker(string operationName, TrackingDetail detail) : this(null, operationName, detail)
         {
             // This constructor is intentionally left blank.
         }
@@ -550,7 +550,7 @@ namespace BelriFen.ApplicationMonitoring
                         System.Diagnostics.StackFrame captureFrame = sf;
 
                         Type declaringType = sf.GetMethod().DeclaringType;
-                        string declaringTypeName = declaringType != null ? declaringType.Namespace ?? string.Empty : string.Empty;
+                        string declaringNamespace = declaringType != null ? declaringType.Namespace ?? string.Empty : string.Empty;
 
                         if (captureAllFrames)
                         {
@@ -581,11 +581,11 @@ namespace BelriFen.ApplicationMonitoring
 
                             // The parent's entry is a formatted frame beginning with the type's
                             // full name, so a namespace prefix match counts as the same place.
-                            if (parentFrame != null && parentFrame.StartsWith(declaringTypeName))
+                            if (parentFrame != null && parentFrame.StartsWith(declaringNamespace))
                             {
                                 captureFrame = null;
                             }
-                            else if (skipSystemFrames && IsSystemFrame(declaringTypeName))
+                            else if (skipSystemFrames && IsSystemFrame(declaringNamespace))
                             {
                                 captureFrame = null;
                             }
@@ -602,7 +602,7 @@ namespace BelriFen.ApplicationMonitoring
 
                             // Frames from this library end the capture, which keeps the tracker's
                             // own constructor and Start out of the trace.
-                            if (declaringTypeName.StartsWith("BelriFen.ApplicationMonitoring", StringComparison.OrdinalIgnoreCase))
+                            if (declaringNamespace.StartsWith("BelriFen.ApplicationMonitoring", StringComparison.OrdinalIgnoreCase))
                             {
                                 // Stop at the first BelriFen frame outside of known non-app service/util classes
                                 break;
@@ -612,7 +612,7 @@ namespace BelriFen.ApplicationMonitoring
                                 bool doBreak = false;
                                 foreach (string f in ignorePrefixes)
                                 {
-                                    if (declaringTypeName.StartsWith(f, StringComparison.OrdinalIgnoreCase))
+                                    if (declaringNamespace.StartsWith(f, StringComparison.OrdinalIgnoreCase))
                                     {
                                         doBreak = true;
                                         break;
@@ -643,8 +643,7 @@ namespace BelriFen.ApplicationMonitoring
                     string[] finalStackFrames = new string[frames.Count];
                     for (int i = 0; i < frames.Count; i++)
                     {
-                        System.Diagnostics.StackFrame f = frames[i];
-                        finalStackFrames[i] = FormatFrame(f);
+                        finalStackFrames[i] = FormatFrame(frames[i]);
                     }
 
                     _stackTrace = finalStackFrames;
@@ -678,10 +677,10 @@ namespace BelriFen.ApplicationMonitoring
                         }
                         // Here the name being tested includes the method name, so ignore prefixes
                         // may name a single method.
-                        string declaringTypeName = method.DeclaringType.FullName + "." + method.Name;
+                        string typeAndMethodName = method.DeclaringType.FullName + "." + method.Name;
 
 
-                        if (declaringTypeName.StartsWith("BelriFen.ApplicationMonitoring", StringComparison.OrdinalIgnoreCase))
+                        if (typeAndMethodName.StartsWith("BelriFen.ApplicationMonitoring", StringComparison.OrdinalIgnoreCase))
                         {
                             idxFrame++;
                             continue;
@@ -692,7 +691,7 @@ namespace BelriFen.ApplicationMonitoring
                             bool ignoreFrame = false;
                             foreach (string f in ignorePrefixes)
                             {
-                                if (declaringTypeName.StartsWith(f, StringComparison.OrdinalIgnoreCase))
+                                if (typeAndMethodName.StartsWith(f, StringComparison.OrdinalIgnoreCase))
                                 {
                                     ignoreFrame = true;
                                     break;
@@ -706,10 +705,7 @@ namespace BelriFen.ApplicationMonitoring
                             }
                         }
 
-                        {
-                            System.Diagnostics.StackFrame f = new System.Diagnostics.StackFrame(idxFrame, true);
-                            callStack.Add(f);
-                        }
+                        callStack.Add(new System.Diagnostics.StackFrame(idxFrame, true));
 
                         idxFrame = idxFrame + 1;
                     }
@@ -719,8 +715,7 @@ namespace BelriFen.ApplicationMonitoring
                         string[] finalStackFrames = new string[callStack.Count];
                         for (int i = 0; i < callStack.Count; i++)
                         {
-                            System.Diagnostics.StackFrame f = callStack[i];
-                            finalStackFrames[i] = FormatFrame(f);
+                            finalStackFrames[i] = FormatFrame(callStack[i]);
                         }
 
                         _stackTrace = finalStackFrames;

@@ -12,8 +12,8 @@ namespace BelriFen.ApplicationMonitoring.Util
     public class CpuStopwatch
     {
         private IntPtr _threadHandle;
-        private ulong? _startingTheadProcCycles;
-        private ulong? _endingTheadProcCycles;
+        private ulong? _startingThreadCycles;
+        private ulong? _endingThreadCycles;
 
         /// <summary>
         /// Creates a new CpuStopwatch
@@ -30,13 +30,13 @@ namespace BelriFen.ApplicationMonitoring.Util
         {
             get
             {
-                if (_startingTheadProcCycles.HasValue)
+                if (_startingThreadCycles.HasValue)
                 {
                     ulong currCycles = 0;
 
-                    if (_endingTheadProcCycles.HasValue)
+                    if (_endingThreadCycles.HasValue)
                     {
-                        currCycles = _endingTheadProcCycles.Value;
+                        currCycles = _endingThreadCycles.Value;
                     }
                     else
                     {
@@ -45,12 +45,12 @@ namespace BelriFen.ApplicationMonitoring.Util
 
                     // Under the rule above this should not happen; it refuses instead of letting
                     // the unsigned subtraction wrap around to a huge value.
-                    if (currCycles < _startingTheadProcCycles.Value)
+                    if (currCycles < _startingThreadCycles.Value)
                     {
                         throw new ArithmeticException("Current cycles cannot be less than starting cycles");
                     }
 
-                    return currCycles - _startingTheadProcCycles.Value;
+                    return currCycles - _startingThreadCycles.Value;
                 }
                 else
                 {
@@ -64,8 +64,8 @@ namespace BelriFen.ApplicationMonitoring.Util
         /// </summary>
         public void Start()
         {
-            _endingTheadProcCycles = null;
-            _startingTheadProcCycles = GetCurrentThreadCpuCycles();
+            _endingThreadCycles = null;
+            _startingThreadCycles = GetCurrentThreadCpuCycles();
         }
 
         /// <summary>
@@ -73,13 +73,13 @@ namespace BelriFen.ApplicationMonitoring.Util
         /// </summary>
         public void Stop()
         {
-            if (!_startingTheadProcCycles.HasValue)
+            if (!_startingThreadCycles.HasValue)
             {
                 throw new InvalidOperationException("Not started");
             }
 
             // Calling Stop again moves the end point forward; it does not fail.
-            _endingTheadProcCycles = GetCurrentThreadCpuCycles();
+            _endingThreadCycles = GetCurrentThreadCpuCycles();
         }
 
         /// <summary>
@@ -87,8 +87,8 @@ namespace BelriFen.ApplicationMonitoring.Util
         /// </summary>
         public void Reset()
         {
-            _startingTheadProcCycles = null;
-            _endingTheadProcCycles = null;
+            _startingThreadCycles = null;
+            _endingThreadCycles = null;
         }
 
         private ulong GetCurrentThreadCpuCycles()

@@ -135,7 +135,7 @@ namespace BelriFen.ApplicationMonitoring.Tracing
         }
     #endregion
     
-    #region Strand
+    #region Requests
         internal enum RequestState
         {
             None,
@@ -285,8 +285,8 @@ namespace BelriFen.ApplicationMonitoring.Tracing
 
                 if (eventType == TraceEventType.Verbose && message.StartsWith("HttpWebRequest#"))
                 {
-                    int kw = "HttpWebRequest#".Length;
-                    if ((index = message.IndexOf("::HttpWebRequest(", kw)) >= 0)
+                    int offset = "HttpWebRequest#".Length;
+                    if ((index = message.IndexOf("::HttpWebRequest(", offset)) >= 0)
                     {
                         // The cap is checked without the lock, so under concurrent creation the
                         // count can exceed MaxRequestsToTrack by a few entries. Only new requests
@@ -299,13 +299,13 @@ namespace BelriFen.ApplicationMonitoring.Tracing
                         }
 
                         // HttpWebRequest created
-                        int requestId = int.Parse(message.Substring(kw, index - kw));
-                        kw = index + "::HttpWebRequest(".Length;
+                        int requestId = int.Parse(message.Substring(offset, index - offset));
+                        offset = index + "::HttpWebRequest(".Length;
 
                         string url = null;
-                        if ((index = message.IndexOf("#", kw)) >= 0)
+                        if ((index = message.IndexOf("#", offset)) >= 0)
                         {
-                            url = message.Substring(kw, index - kw);
+                            url = message.Substring(offset, index - offset);
                         }
 
                         RequestEntry entry = new RequestEntry(requestId, url);
@@ -317,10 +317,10 @@ namespace BelriFen.ApplicationMonitoring.Tracing
                             _requestsBeingTracked[requestId] = entry;
                         }
                     }
-                    else if ((index = message.IndexOf("::GetResponse()", kw)) >= 0)
+                    else if ((index = message.IndexOf("::GetResponse()", offset)) >= 0)
                     {
                         // Started the request
-                        int requestId = int.Parse(message.Substring(kw, index - kw));
+                        int requestId = int.Parse(message.Substring(offset, index - offset));
 
                         RequestEntry entry = null;
                         lock (_requestsBeingTracked)
@@ -335,16 +335,16 @@ namespace BelriFen.ApplicationMonitoring.Tracing
                 }
                 else if (eventType == TraceEventType.Information && message.StartsWith("Associating ", StringComparison.OrdinalIgnoreCase))
                 {
-                    int kw = "Associating ".Length;
+                    int offset = "Associating ".Length;
                     // The match has to sit directly after "Associating " so that messages where
                     // "Connection#" appears later in the text are skipped.
-                    if ((index = message.IndexOf("Connection#", kw)) == kw) // Ignore "AssociateConnection"
+                    if ((index = message.IndexOf("Connection#", offset)) == offset) // Ignore "AssociateConnection"
                     {
-                        kw = "Associating Connection#".Length;
-                        if ((index = message.IndexOf(" with HttpWebRequest#", kw)) >= 0)
+                        offset = "Associating Connection#".Length;
+                        if ((index = message.IndexOf(" with HttpWebRequest#", offset)) >= 0)
                         {
                             // Associating a connection with an HttpWebRequest
-                            int connectionId = int.Parse(message.Substring(kw, index - kw));
+                            int connectionId = int.Parse(message.Substring(offset, index - offset));
                             // The request id runs to the end of the message, so any trailing text
                             // makes int.Parse throw and the event is dropped.
                             int requestId = int.Parse(message.Substring(index + " with HttpWebRequest#".Length));
@@ -371,13 +371,13 @@ namespace BelriFen.ApplicationMonitoring.Tracing
                             }
                         }
                     }
-                    else if ((index = message.IndexOf("HttpWebRequest#", kw)) == kw) // Ignore "AssociateWebRequest"
+                    else if ((index = message.IndexOf("HttpWebRequest#", offset)) == offset) // Ignore "AssociateWebRequest"
                     {
-                        kw = "Associating HttpWebRequest#".Length;
-                        if ((index = message.IndexOf(" with ConnectStream#", kw)) >= 0)
+                        offset = "Associating HttpWebRequest#".Length;
+                        if ((index = message.IndexOf(" with ConnectStream#", offset)) >= 0)
                         {
                             // Associating HttpWebRequest with a connect stream response
-                            int requestId = int.Parse(message.Substring(kw, index - kw));
+                            int requestId = int.Parse(message.Substring(offset, index - offset));
                             int connectStreamId = int.Parse(message.Substring(index + " with ConnectStream#".Length));
 
                             RequestEntry entry = null;
@@ -402,21 +402,21 @@ namespace BelriFen.ApplicationMonitoring.Tracing
                 }
                 else if (eventType == TraceEventType.Information && message.StartsWith("Connection#", StringComparison.OrdinalIgnoreCase))
                 {
-                    int kw = "Connection#".Length;
-                    if ((index = message.IndexOf(" ", kw)) >= 0)
+                    int offset = "Connection#".Length;
+                    if ((index = message.IndexOf(" ", offset)) >= 0)
                     {
-                        int connectionId = int.Parse(message.Substring(kw, index - kw));
-                        kw = index;
+                        int connectionId = int.Parse(message.Substring(offset, index - offset));
+                        offset = index;
 
-                        if ((index = message.IndexOf("StatusCode=", kw)) >= 0)
+                        if ((index = message.IndexOf("StatusCode=", offset)) >= 0)
                         {
-                            kw = index + "StatusCode=".Length;
-                            if ((index = message.IndexOf(",", kw)) >= 0)
+                            offset = index + "StatusCode=".Length;
+                            if ((index = message.IndexOf(",", offset)) >= 0)
                             {
                                 // Only the text between "StatusCode=" and the next comma is
                                 // parsed; for "StatusCode=404, ..." this gives 404, which is cast
                                 // to HttpStatusCode even when the value is not a defined member.
-                                int statusCode = int.Parse(message.Substring(kw, index - kw));
+                                int statusCode = int.Parse(message.Substring(offset, index - offset));
 
                                 RequestEntry entry = null;
                                 lock (_connectionsBeingTracked)
@@ -433,10 +433,10 @@ namespace BelriFen.ApplicationMonitoring.Tracing
                 }
                 else if (eventType == TraceEventType.Verbose && message.StartsWith("Exiting ConnectStream#"))
                 {
-                    int kw = "Exiting ConnectStream#".Length;
-                    if ((index = message.IndexOf("::Close()", kw)) >= 0)
+                    int offset = "Exiting ConnectStream#".Length;
+                    if ((index = message.IndexOf("::Close()", offset)) >= 0)
                     {
-                        int connectStreamId = int.Parse(message.Substring(kw, index - kw));
+                        int connectStreamId = int.Parse(message.Substring(offset, index - offset));
 
                         RequestEntry entry = null;
                         lock (_connectStreamsBeingTracked)
@@ -451,10 +451,10 @@ namespace BelriFen.ApplicationMonitoring.Tracing
                 }
                 else if (eventType == TraceEventType.Error && message.StartsWith("Exception in the HttpWebRequest#"))
                 {
-                    int kw = "Exception in the HttpWebRequest#".Length;
-                    if ((index = message.IndexOf("::", kw)) >= 0)
+                    int offset = "Exception in the HttpWebRequest#".Length;
+                    if ((index = message.IndexOf("::", offset)) >= 0)
                     {
-                        int requestId = int.Parse(message.Substring(kw, index - kw));
+                        int requestId = int.Parse(message.Substring(offset, index - offset));
 
                         RequestEntry entry = null;
                         lock (_requestsBeingTracked)

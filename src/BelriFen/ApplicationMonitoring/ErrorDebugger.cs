@@ -481,7 +481,7 @@ namespace BelriFen.ApplicationMonitoring
 
                         throw new Exception(String.Format(
                             "Diagnosing error {0} '{1}' with filter {2} failed on {3}: {4} - {5}",
-                            new object[] { error.GetType().FullName, error.Message, exceptionFilterMatched.Id, DateTime.UtcNow, e.GetType().FullName, e.Message }), e);
+                            error.GetType().FullName, error.Message, exceptionFilterMatched.Id, DateTime.UtcNow, e.GetType().FullName, e.Message), e);
                     }
                 }
                 catch (Exception e)

@@ -66,7 +66,7 @@ namespace BelriFen.ApplicationMonitoring
                         s_belrifenIssueLoadTimer = new Stopwatch();
                         s_belrifenIssueLoadTimer.Start();
 
-                        bool leak = false;
+                        bool loopStarted = false;
                         try
                         {
                             // The loop wakes every 100 ms, but LoadBelriFenIssueInformation
@@ -112,11 +112,11 @@ namespace BelriFen.ApplicationMonitoring
                             // A background thread, so that polling never keeps the process alive.
                             th.IsBackground = true;
                             th.Start();
-                            leak = true;
+                            loopStarted = true;
                         }
                         finally
                         {
-                            if (!leak)
+                            if (!loopStarted)
                                 s_inited = false;
                         }
 

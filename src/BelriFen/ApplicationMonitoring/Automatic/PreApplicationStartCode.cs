@@ -184,7 +184,7 @@ namespace BelriFen.ApplicationMonitoring.Automatic
         {
             try
             {
-                EnabelMvcProfiling();
+                EnableMvcProfiling();
             }
             catch (Exception ex)
             {
@@ -196,7 +196,7 @@ namespace BelriFen.ApplicationMonitoring.Automatic
                     // being rethrown or logged.
                     throw wrappedEx;
                 }
-                catch (Exception starEx)
+                catch (Exception startEx)
                 {
                     if (ThrowStartException)
                     {
@@ -205,7 +205,7 @@ namespace BelriFen.ApplicationMonitoring.Automatic
                     else
                     {
                         // Application is no longer monitored.                        
-                        LogError("BelriFen.ApplicationMonitoring: Failed to initialize MVC tracing", starEx);
+                        LogError("BelriFen.ApplicationMonitoring: Failed to initialize MVC tracing", startEx);
                     }
                 }
             }
@@ -215,7 +215,7 @@ namespace BelriFen.ApplicationMonitoring.Automatic
         /// Any parse or type failure aborts the rest of this method; filters already added stay
         /// registered.
         /// </summary>
-        private static void EnabelMvcProfiling()
+        private static void EnableMvcProfiling()
         {
             System.Web.Mvc.GlobalFilters.Filters.Add(new Tracking.TrackingActionFilter());
             string logRootsStr = WebConfigurationManager.AppSettings[LogRootExceptionsSettingName];

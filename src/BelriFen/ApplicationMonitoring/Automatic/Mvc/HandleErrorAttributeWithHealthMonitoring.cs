@@ -33,7 +33,7 @@ namespace BelriFen.ApplicationMonitoring.Automatic.Mvc {
             LogInnerExceptionsFor = new HashSet<Type>();
             LogInnerExceptionsFor.Add(typeof(TargetInvocationException));
 
-            _getHttpContextFromHttpContextWrapperProperty = typeof(System.Web.HttpContextWrapper)
+            _httpContextWrapperContextField = typeof(System.Web.HttpContextWrapper)
                 .GetField("_context", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             _httpContextSetTempErrorProperty = typeof(System.Web.HttpContext)
                 .GetProperty("TempError", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.SetProperty);
@@ -107,11 +107,11 @@ namespace BelriFen.ApplicationMonitoring.Automatic.Mvc {
                 // Replacing an existing request error needs both reflected members. Only a real
                 // HttpContextWrapper can be unwrapped; for other context types, the error is
                 // neither replaced nor added.
-                if (OverridePreviousExceptions && context.HttpContext.Error != null && _httpContextSetTempErrorProperty != null && _getHttpContextFromHttpContextWrapperProperty != null)
+                if (OverridePreviousExceptions && context.HttpContext.Error != null && _httpContextSetTempErrorProperty != null && _httpContextWrapperContextField != null)
                 {
                     if (context.HttpContext is System.Web.HttpContextWrapper)
                     {
-                        var realContext = (System.Web.HttpContext)_getHttpContextFromHttpContextWrapperProperty.GetValue(context.HttpContext);
+                        var realContext = (System.Web.HttpContext)_httpContextWrapperContextField.GetValue(context.HttpContext);
                         if (realContext != null)
                         {
                             _httpContextSetTempErrorProperty.SetValue(realContext, errorToSet, null);
@@ -191,7 +191,7 @@ namespace BelriFen.ApplicationMonitoring.Automatic.Mvc {
             return e;
         }
 
-        private static FieldInfo _getHttpContextFromHttpContextWrapperProperty;
+        private static FieldInfo _httpContextWrapperContextField;
         private static PropertyInfo _httpContextSetTempErrorProperty;
     }
 

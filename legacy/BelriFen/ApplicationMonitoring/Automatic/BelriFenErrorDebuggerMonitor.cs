@@ -162,17 +162,17 @@ namespace BelriFen.ApplicationMonitoring.Automatic
             var settingsFile = GetSettingsFileName();
             // The status file is recreated each pass (FileMode.Create), so it only ever holds the
             // latest status.
-            using (var memoryStream = new FileStream(Path.Combine(_websiteErrorSettingsDirectory,GetSafeFileName(String.Format("WebsiteSettings.{0}.{1}.status", _siteName,_applicationVirtualPath))), FileMode.Create, FileAccess.Write, FileShare.Read | FileShare.Write | FileShare.Delete))
+            using (var fileStream = new FileStream(Path.Combine(_websiteErrorSettingsDirectory,GetSafeFileName(String.Format("WebsiteSettings.{0}.{1}.status", _siteName,_applicationVirtualPath))), FileMode.Create, FileAccess.Write, FileShare.Read | FileShare.Write | FileShare.Delete))
             {
-                using (var statusWriter = new StreamWriter(memoryStream))
+                using (var statusWriter = new StreamWriter(fileStream))
                 {
                     statusWriter.WriteLine("Site name: {0}\r\nApplicationId:{1}\r\nSettings file: {2}\r\nFilter sets: {3}.",_siteName,_applicationVirtualPath,settingsFile, _settings !=null && _settings.Errors !=null? _settings.Errors.Count:0);
                     statusWriter.Flush();
                     var serializer = new DataContractJsonSerializer(typeof(ErrorDebugger.Status));
                     // The JSON status is written to the same stream right after the flushed text
                     // header, so the file is text followed by JSON.
-                    serializer.WriteObject(memoryStream, statusObj);
-                    memoryStream.Flush();
+                    serializer.WriteObject(fileStream, statusObj);
+                    fileStream.Flush();
                 }
             }
         }
@@ -404,12 +404,12 @@ namespace BelriFen.ApplicationMonitoring.Automatic
 
             if (applicationID.StartsWith("/LM/W3SVC/"))
             {
-                int num = applicationID.IndexOf('/', "/LM/W3SVC/".Length);
-                if (num > 0)
+                int index = applicationID.IndexOf('/', "/LM/W3SVC/".Length);
+                if (index > 0)
                 {
                     // E.g. "/LM/W3SVC/3/ROOT/app" gives 3; a non-numeric segment makes long.Parse
                     // throw.
-                    return long.Parse(applicationID.Substring("/LM/W3SVC/".Length, num - "/LM/W3SVC/".Length));
+                    return long.Parse(applicationID.Substring("/LM/W3SVC/".Length, index - "/LM/W3SVC/".Length));
                 }
                 throw new ArgumentException("The HostingEnvironment.ApplicationId was in an invalid format: " + applicationID);
             }
@@ -428,12 +428,12 @@ namespace BelriFen.ApplicationMonitoring.Automatic
 
             if (applicationID.StartsWith("/LM/W3SVC/"))
             {
-                int num = applicationID.IndexOf('/', "/LM/W3SVC/".Length);
-                if (num > 0)
+                int index = applicationID.IndexOf('/', "/LM/W3SVC/".Length);
+                if (index > 0)
                 {
                     // E.g. "/LM/W3SVC/3/ROOT/app" gives "/ROOT/app"; the leading slash is kept and
                     // later replaced by '_' in file names.
-                    return applicationID.Substring(num);
+                    return applicationID.Substring(index);
                 }
                 throw new ArgumentException("The HostingEnvironment.ApplicationId was in an invalid format: " + applicationID);
             }

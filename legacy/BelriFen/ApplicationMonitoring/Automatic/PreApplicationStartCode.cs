@@ -165,7 +165,7 @@ namespace BelriFen.ApplicationMonitoring.Automatic
         internal class ErrorEvent : WebErrorEvent
         {
             internal ErrorEvent(string message, Exception e) : 
-                base(message, null /*eventSource*/, 100701, e) { }
+                base(message, null /*eventSource*/, ErrorWebEventCode, e) { }
         }
 
         public static bool ThrowStartException

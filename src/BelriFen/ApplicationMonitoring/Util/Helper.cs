@@ -8,23 +8,23 @@ namespace BelriFen.ApplicationMonitoring.Util
 		/// A helper to get a preview from a string. Do not call this directly since this is internal for now.
 		/// </summary>
 		/// <returns>the preview string</returns>
-		public static string GetPreview(string message, int maxLength, bool addElipses=true)
+		public static string GetPreview(string message, int maxLength, bool addEllipsis=true)
 		{
-            string elipses = "...";
-            if (!addElipses)
+            string ellipsis = "...";
+            if (!addEllipsis)
             {
-                elipses = "";
+                ellipsis = "";
             }
 			// maxLength must be longer than the ellipsis: more than 3 with it, more than 0
 			// without.
-			if (maxLength <= elipses.Length)
-				throw new ArgumentException(string.Format("The minimum length must be greater than '{0}'", elipses.Length), "maxLength");
+			if (maxLength <= ellipsis.Length)
+				throw new ArgumentException(string.Format("The minimum length must be greater than '{0}'", ellipsis.Length), "maxLength");
 			if (string.IsNullOrEmpty(message))
 				return message;
 			if (message.Length <= maxLength)
 				return message;
 			char[] delimiters = new char[] { ' ', '\n' };
-			int maxLen = Math.Min(message.Length, maxLength - elipses.Length);
+			int maxLen = Math.Min(message.Length, maxLength - ellipsis.Length);
 			// Cuts at the last space or newline within the limit so words stay whole. For "hello
 			// world foo" with a limit of 10, maxLen is 7, the space at 5 is found, and "hello..."
 			// is returned.
@@ -33,11 +33,11 @@ namespace BelriFen.ApplicationMonitoring.Util
 			// maxLen instead.
 			if (lastDelimiter > 0)
 			{
-				return message.Substring(0, lastDelimiter) + elipses;
+				return message.Substring(0, lastDelimiter) + ellipsis;
 			}
 			else
 			{
-				return message.Substring(0, maxLen) + elipses;
+				return message.Substring(0, maxLen) + ellipsis;
 			}
 		}
 	}
